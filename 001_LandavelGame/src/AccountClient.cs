@@ -23,7 +23,8 @@ namespace Landavel.Game
 
     public static class AccountClient
     {
-        const string Url = "https://server.example/game/api/";
+        // The setting LANDAVEL_API_URL points the game at another server, such as the stand-in.
+        static readonly string Url = Environment.GetEnvironmentVariable("LANDAVEL_API_URL") ?? "https://server.example/game/api/";
         const int TimeoutSeconds = 15;
 
         public static IEnumerator Call(

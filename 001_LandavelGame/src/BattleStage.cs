@@ -242,16 +242,16 @@ namespace Landavel.Game
             s.Death = 0f;
             s.Height = m.Grade switch
             {
-                MonsterGrade.Raid => m.Raid ? 3.2f : 2.6f, // 여왕은 더 크다
-                MonsterGrade.Boss => 1.9f,
+                MonsterGrade.RegionBoss => m.Raid ? 3.2f : 2.6f, // 여왕은 더 크다
+                MonsterGrade.MidBoss => 1.9f,
                 MonsterGrade.Elite => 1.5f,
-                MonsterGrade.Strong1 => MonsterHeight * 1.3f,
+                MonsterGrade.Guardian => MonsterHeight * 1.3f,
                 _ => MonsterHeight,
             };
             // Applied after the grade height, so a small elite is 1.5 × 0.65 = 0.975 tall.
             if (m.Small) s.Height *= 0.65f;
-            s.Tint = m.Grade == MonsterGrade.Strong1 ? new Color(1f, 0.72f, 0.72f)
-                   : m.Grade == MonsterGrade.Boss ? new Color(1f, 0.85f, 0.45f)
+            s.Tint = m.Grade == MonsterGrade.Guardian ? new Color(1f, 0.72f, 0.72f)
+                   : m.Grade == MonsterGrade.MidBoss ? new Color(1f, 0.85f, 0.45f)
                    : Color.white;
         }
 
@@ -511,9 +511,9 @@ namespace Landavel.Game
             if (gold <= 0) return; // 도주
             s.Death = DeathTime;
             Vector2 at = s.Pos + new Vector2(0, s.Height * 0.45f);
-            // This relies on enum order: Strong1 and stronger grades get double sparks and a
+            // This relies on enum order: Guardian and stronger grades get double sparks and a
             // shake.
-            int kind = (int)s.LastGrade >= (int)MonsterGrade.Strong1 ? 2 : 1;
+            int kind = (int)s.LastGrade >= (int)MonsterGrade.Guardian ? 2 : 1;
             Sparks(at, s.Tint == Color.white ? new Color(1f, 0.95f, 0.85f) : s.Tint, 10 * kind, 4.5f * kind, 0.12f, 0.45f, 4f);
             Sparks(at, new Color(1f, 0.8f, 0.25f), 5 * kind, 3.5f, 0.11f, 0.6f, 12f);
             if (kind == 2) shake = Mathf.Max(shake, 0.12f);
@@ -795,7 +795,7 @@ namespace Landavel.Game
             s.Sprite.enabled = show || s.Death > 0;
             if (s.Sprite.enabled)
             {
-                bool boss = s.LastGrade == MonsterGrade.Raid;
+                bool boss = s.LastGrade == MonsterGrade.RegionBoss;
                 // Raid art index: the queen always uses bossArt[5]. Chapters below 5 map straight
                 // across, and later chapters shift up by one to skip the queen's entry. For
                 // example, chapter 4 gives b4, chapter 5 gives b6 and chapter 7 gives b8, which is
@@ -832,7 +832,7 @@ namespace Landavel.Game
                 // whiteSprite pivots at its left middle, so the bar grows rightward from Pos.x -
                 // 0.4. The back is 0.84 × 0.1 against a 0.8 × 0.06 fill, which leaves a 0.02
                 // border on every side.
-                Vector3 at = new Vector3(s.Pos.x - 0.4f, s.Pos.y + s.Height * (s.LastGrade == MonsterGrade.Raid ? 0.95f : 0.72f), 0);
+                Vector3 at = new Vector3(s.Pos.x - 0.4f, s.Pos.y + s.Height * (s.LastGrade == MonsterGrade.RegionBoss ? 0.95f : 0.72f), 0);
                 Vector3 ws = whiteSprite.bounds.size;
                 s.HpBack.transform.position = at + new Vector3(-0.02f, 0, 0);
                 s.HpBack.transform.localScale = new Vector3(0.84f / ws.x, 0.1f / ws.y, 1f);

@@ -99,14 +99,15 @@ namespace Landavel.Game {
         /// Anchors and pivot share one point, so w and h are absolute sizes and x and y are offsets
         /// from that point.
         /// </summary>
-        public static RectTransform Pin(RectTransform r, float ax, float ay, float w, float h, float x = 0, float y = 0) {
+        public static RectTransform Pin(Transform t, float ax, float ay, float w, float h, float x = 0, float y = 0) {
+            var r = (RectTransform)t;
             r.anchorMin = r.anchorMax = r.pivot = new Vector2(ax, ay);
             r.sizeDelta = new Vector2(w, h);
             r.anchoredPosition = new Vector2(x, y);
             return r;
         }
 
-        public Text Label(Transform parent, string value, int size, Color color, TextAnchor anchor, bool outline = false) {
+        public Text Label(Transform parent, string value, int size, Color color, TextAnchor anchor = TextAnchor.MiddleCenter, bool outline = false) {
             var rect = Fill(Rect("Text", parent));
             var text = rect.gameObject.AddComponent<Text>();
             text.font = font;

@@ -7,7 +7,7 @@ namespace Landavel.Core
     public enum Buff { Power, Swift, Bounty }
 
     /// <summary>Mission types.</summary>
-    public enum Mission { Login, Kill, Clear, Summon, Dungeon, AllDone }
+    public enum Mission { Login, Kill, Clear, Summon, Dungeon, AllRewards }
 
     /// <summary>Point-distribution stats, display order.</summary>
     public enum PointStat
