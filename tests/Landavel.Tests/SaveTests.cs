@@ -1,0 +1,81 @@
+using System;
+using System.Collections.Generic;
+using Landavel.Core;
+using UnityEngine;
+using Xunit;
+using static Landavel.Tests.Harness;
+
+namespace Landavel.Tests
+{
+    public class SaveTests
+    {
+        [Fact]
+        public void QuittingAndStartingAgainKeepsTheProgress()
+        {
+            Prefs();
+            Boot();
+            Click("게스트로 시작");
+            Engine.Wait(90);
+            var before = Saved();
+            Boot();
+            Assert.DoesNotContain("게스트로 시작", Shown);
+            var after = Saved();
+            // The first frame of the new start may already win a few kills with the ready skills.
+            Assert.Equal(before.Stage, after.Stage);
+            Assert.True(after.Level >= before.Level && after.Gold >= before.Gold && before.Gold > 0);
+        }
+
+        [Fact]
+        public void TimeAwayPaysTheOfflineRewardAndTheBattleWaits()
+        {
+            Guest(new PlayerData { Stage = 5, BestStage = 5, Level = 10, LastSeenTicks = DateTime.UtcNow.AddHours(-2).Ticks });
+            Boot();
+            Assert.Contains("방치 보상", Shown);
+            Assert.Contains("2시간 0분 동안 사냥했어요", Shown);
+            Assert.Contains("경험치  +", Shown);
+            var paid = Saved();
+            Assert.True(paid.Gold > 0);
+            Engine.Wait(5);
+            Assert.Equal(paid.StageKills, Saved().StageKills);
+            Click("받기");
+            Assert.DoesNotContain("방치 보상", Shown);
+        }
+
+        [Fact]
+        public void ErasingTwiceStartsOneNewGameFromTheStart()
+        {
+            Guest(new PlayerData { Stage = 40, BestStage = 40, Level = 60 });
+            Boot();
+            Click("(in Game/HUD)");
+            Click("설정");
+            Click("저장 지우기");
+            Assert.Contains("한 번 더 누르면 지웁니다.", Shown);
+            Click("정말 지우기");
+            Assert.Equal(1, Games);
+            var fresh = Saved();
+            Assert.Equal((1, 1), (fresh.Stage, fresh.Level));
+        }
+
+        [Fact]
+        public void ABrokenSaveIsKeptAsideAndPlayStartsFresh()
+        {
+            Prefs(new Dictionary<string, string> { ["account_mode"] = "guest", ["save_v1"] = "{\"Stage\": 7," });
+            Boot();
+            Assert.Equal("{\"Stage\": 7,", PlayerPrefs.GetString("save_v1_broken"));
+            Assert.Equal(1, Saved().Stage);
+        }
+
+        [Fact]
+        public void JsonKeepsDefaultsAndLeavesOutWhatUnityLeavesOut()
+        {
+            var data = JsonUtility.FromJson<PlayerData>("{\"Stage\": 9}");
+            Assert.Equal((9, 10, 1), (data.Stage, data.Tickets, data.Level));
+            string json = JsonUtility.ToJson(new PlayerData { IgnoreBuffs = true });
+            Assert.DoesNotContain("IgnoreBuffs", json);
+            Assert.DoesNotContain("HasNewNotice", json);
+            Assert.Contains("\"GearLevels\":[0,0,0,0,0,0,0,0]", json);
+            Assert.DoesNotContain("Expired", JsonUtility.ToJson(new Game.AccountReply { Expired = true }));
+            Assert.Throws<ArgumentException>(() => JsonUtility.FromJson<PlayerData>("not json"));
+        }
+    }
+}
