@@ -62,13 +62,16 @@ namespace Landavel.Player
 
         static string Flat(string text) => text.Replace("\n", " | ");
 
-        /// <summary>A button by number (from 1) or by label: the whole label, or its first text.</summary>
+        /// <summary>A button by number (from 1) or by label (the whole label, or one of its texts),
+        /// the first one that can be pressed where several match.</summary>
         public static Button Find(string which)
         {
             var buttons = Buttons();
             if (int.TryParse(which, out int n)) return n >= 1 && n <= buttons.Count ? buttons[n - 1] : null;
-            return buttons.FirstOrDefault(b => Label(b) == which)
-                ?? buttons.FirstOrDefault(b => b.GetComponentsInChildren<Text>().Any(t => t.enabled && Flat(t.text) == which));
+            var matches = buttons.Where(b => Label(b) == which).ToList();
+            if (matches.Count == 0)
+                matches = buttons.Where(b => b.GetComponentsInChildren<Text>().Any(t => t.enabled && Flat(t.text) == which)).ToList();
+            return matches.FirstOrDefault(b => b.interactable) ?? matches.FirstOrDefault();
         }
 
         public static InputField Field(string name) =>

@@ -82,10 +82,14 @@ namespace Landavel.Tests
         }
 
         [Fact]
-        public void ALoginElsewhereSendsThisGameBackToLoginAtItsNextUpload()
+        public void PauseUploadsAndALoginElsewhereSendsThisGameBackAtItsNextUpload()
         {
             string nick = Register(3);
-            Assert.Equal(HttpStatusCode.OK, Post("action", "login", "nick", nick, "password", "secret1"));
+            Engine.Pause(true);
+            var (status, reply) = Post("action", "login", "nick", nick, "password", "secret1");
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(3, JsonUtility.FromJson<PlayerData>(reply.data).Stage);
+            Engine.Pause(false);
             Engine.Wait(61);
             Assert.Contains("다른 곳에서 로그인해 접속이 끊겼어요.", Shown);
             Assert.Contains("게스트로 시작", Shown);

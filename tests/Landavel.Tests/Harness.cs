@@ -45,12 +45,13 @@ namespace Landavel.Tests
         }
 
         /// <summary>Posts straight to the server, as another device would.</summary>
-        public static HttpStatusCode Post(params string[] fields)
+        public static (HttpStatusCode, AccountReply) Post(params string[] fields)
         {
             var form = new List<KeyValuePair<string, string>>();
             for (int i = 0; i < fields.Length; i += 2) form.Add(new KeyValuePair<string, string>(fields[i], fields[i + 1]));
             using var client = new HttpClient();
-            return client.PostAsync($"http://127.0.0.1:{port}/", new FormUrlEncodedContent(form)).Result.StatusCode;
+            var response = client.PostAsync($"http://127.0.0.1:{port}/", new FormUrlEncodedContent(form)).Result;
+            return (response.StatusCode, JsonUtility.FromJson<AccountReply>(response.Content.ReadAsStringAsync().Result));
         }
 
         /// <summary>A new PlayerPrefs file holding these keys.</summary>
@@ -85,9 +86,10 @@ namespace Landavel.Tests
 
         public static Button Find(string label) => Screen.Find(label);
 
+        /// <summary>Clicks the button with this label, or the first whose label starts so.</summary>
         public static void Click(string label)
         {
-            var button = Screen.Find(label);
+            var button = Screen.Find(label) ?? Screen.Buttons().FirstOrDefault(b => Screen.Label(b).StartsWith(label));
             Assert.True(button != null, "no button " + label + " in\n" + Shown);
             Assert.True(button.interactable, label + " is disabled");
             button.onClick.Invoke();
@@ -118,6 +120,10 @@ namespace Landavel.Tests
             Engine.Quit();
             return JsonUtility.FromJson<PlayerData>(PlayerPrefs.GetString(key, ""));
         }
+
+        /// <summary>The HUD's toast, or "" while none shows.</summary>
+        public static string Toast => Engine.Live().FirstOrDefault(o => o.name == "Toast" && o.activeInHierarchy)
+            ?.GetComponentsInChildren<Text>()[0].text ?? "";
 
         public static int Games => Engine.Live().Count(o => o.GetComponent<GameBootstrap>() != null);
     }

@@ -10,12 +10,14 @@ namespace Landavel.Tests
     public class SaveTests
     {
         [Fact]
-        public void QuittingAndStartingAgainKeepsTheProgress()
+        public void PlaySavesEveryTenSecondsAndAStartAgainKeepsTheProgress()
         {
             Prefs();
             Boot();
             Click("게스트로 시작");
-            Engine.Wait(90);
+            Engine.Wait(11);
+            Assert.True(JsonUtility.FromJson<PlayerData>(PlayerPrefs.GetString("save_v1")).LastSeenTicks > 0);
+            Engine.Wait(80);
             var before = Saved();
             Boot();
             Assert.DoesNotContain("게스트로 시작", Shown);
