@@ -75,6 +75,9 @@ namespace Landavel.Tests
             Submit("로그인", nick, "abc");
             Assert.Contains("비밀번호는 6~64자로 입력해 주세요.", Shown);
             Type("NickField", nick);
+            Keyboard.Press(Keyboard.current.tabKey);
+            Engine.Frame();
+            Assert.True(Landavel.Player.Screen.Field("PasswordField").isFocused);
             Type("PasswordField", "wrong99");
             Keyboard.Press(Keyboard.current.enterKey);
             Engine.Frame();

@@ -53,7 +53,7 @@ namespace Landavel.Tests
         }
 
         [Fact]
-        public void StarsCostScrollsAndFiveFailsGuaranteeTheNext()
+        public void GearDropsAndStarsWithTheirPity()
         {
             var p = new PlayerData { Scrolls = 10 };
             p.GearLevels[0] = 1;
@@ -62,6 +62,13 @@ namespace Landavel.Tests
             Assert.True(p.Star(0, new Fixed(0.99)));
             Assert.Equal((1, 0, 4), (p.GearStars[0], p.GearFails[0], p.Scrolls));
             Assert.False(p.CanStar(1));
+
+            // A drop is worn only when it beats the piece in its slot; a worse one pays two scrolls.
+            var drop = new PlayerData { Stage = 30, Scrolls = 0 }.RollGear(new Fixed(0));
+            Assert.True(drop.Equipped);
+            var worse = new PlayerData { Stage = 30, Scrolls = 0, GearLevels = Enumerable.Repeat(200, 8).ToArray() };
+            Assert.False(worse.RollGear(new Fixed(0)).Equipped);
+            Assert.Equal(2, worse.Scrolls);
         }
 
         [Fact]
