@@ -19,7 +19,8 @@ namespace Landavel.Tests
             Click("게스트로 시작");
             Assert.Contains("처치 0/20", Shown);
             Engine.Wait(60);
-            Assert.Contains("Lv.", Shown);
+            Assert.Contains("EXP ", Shown);
+            Assert.Contains("버스트 ", Shown);
             var save = Saved();
             Assert.True(save.Gold > 0 && (save.StageKills > 0 || save.Stage > 1));
             Assert.Equal("guest", PlayerPrefs.GetString("account_mode"));
