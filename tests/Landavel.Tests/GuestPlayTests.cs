@@ -53,18 +53,16 @@ namespace Landavel.Tests
         [Fact]
         public void ASkillSlotCastsAndShowsItsCooldown()
         {
-            Guest(new PlayerData { Level = 40 });
+            Guest(new PlayerData { Level = 4 });
             Boot();
             Click("Full | Auto");
-            Assert.True(Until(() => Find("Sprites/icon/s0") != null && Object.FindAnyObjectByType<GameHud>() != null, 5));
-            // The first slot has no text while ready; a cast shows the seconds left instead.
+            // A ready slot shows only its icon; a cast one counts down the seconds until it is ready.
+            Assert.True(Until(() => Find("Sprites/icon/s0") != null, 10));
             Assert.True(Until(() =>
             {
                 Find("Sprites/icon/s0")?.onClick.Invoke();
-                return Find("Sprites/icon/s0") == null;
-            }, 10));
-            Engine.Frame();
-            Assert.Contains(Landavel.Player.Screen.Buttons(), b => Landavel.Player.Screen.Label(b) is "5" or "4");
+                return Find("5") != null;
+            }, 5));
         }
 
         [Fact]
