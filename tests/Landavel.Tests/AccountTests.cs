@@ -112,19 +112,37 @@ namespace Landavel.Tests
         }
 
         [Fact]
-        public void WithNoServerLogoutStillLeavesAndLoginSaysSo()
+        public void WithNoServerDeleteIsRefusedLogoutStillLeavesAndLoginSaysSo()
         {
             Register(4);
             StopServer();
             try
             {
                 Settings();
+                Click("계정 삭제");
+                Click("정말 삭제");
+                Assert.StartsWith("서버에 연결하지 못했어요.", Toast);
+                Assert.DoesNotContain("게스트로 시작", Shown);
                 Click("로그아웃");
                 Assert.Contains("서버에 연결하지 못해 이 기기에만 저장한 채 로그아웃했어요.", Shown);
                 Submit("로그인", "someone", "secret1");
                 Assert.Contains("서버에 연결하지 못했어요.", Shown);
             }
             finally { StartServer(); }
+        }
+
+        [Fact]
+        public void AGuestsAccountButtonLeadsBackToLogin()
+        {
+            Guest(new PlayerData());
+            Boot();
+            Settings();
+            Assert.Contains("게스트로 플레이 중입니다.", Shown);
+            Assert.Null(Find("계정 삭제"));
+            Click("로그인");
+            Assert.Contains("게스트로 시작", Shown);
+            Boot();
+            Assert.Contains("게스트로 시작", Shown);
         }
 
         [Fact]
