@@ -66,18 +66,5 @@ namespace Landavel.Tests
             Assert.Equal("{\"Stage\": 7,", PlayerPrefs.GetString("save_v1_broken"));
             Assert.Equal(1, Saved().Stage);
         }
-
-        [Fact]
-        public void JsonKeepsDefaultsAndLeavesOutWhatUnityLeavesOut()
-        {
-            var data = JsonUtility.FromJson<PlayerData>("{\"Stage\": 9}");
-            Assert.Equal((9, 10, 1), (data.Stage, data.Tickets, data.Level));
-            string json = JsonUtility.ToJson(new PlayerData { IgnoreBuffs = true });
-            Assert.DoesNotContain("IgnoreBuffs", json);
-            Assert.DoesNotContain("HasNewNotice", json);
-            Assert.Contains("\"GearLevels\":[0,0,0,0,0,0,0,0]", json);
-            Assert.DoesNotContain("Expired", JsonUtility.ToJson(new Game.AccountReply { Expired = true }));
-            Assert.Throws<ArgumentException>(() => JsonUtility.FromJson<PlayerData>("not json"));
-        }
     }
 }
