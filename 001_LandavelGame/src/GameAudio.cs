@@ -115,6 +115,8 @@ namespace Landavel.Game
             int region = Balance.RegionOf(battle.Player.Stage);
             if (region == musicRegion) return;
             musicRegion = region;
+            // The old song was made in code, so it is destroyed before the next replaces it.
+            if (musicSource.clip != null) Destroy(musicSource.clip);
             musicSource.clip = Song(region);
             musicSource.Play();
         }

@@ -240,6 +240,16 @@ namespace Landavel.Game
                 hud.ShowToast(result.error);
                 yield break;
             }
+            if (result.Expired)
+            {
+                // The session was taken over elsewhere, so the server deleted nothing: the save
+                // stays and the game goes back to login with the server's message, as Upload does.
+                Save();
+                pendingNotice = result.error;
+                ForgetAccount();
+                Restart();
+                yield break;
+            }
             // The local save goes only after the server confirms. erased stops any later Save from
             // writing it back.
             PlayerPrefs.DeleteKey(CurrentKey);

@@ -102,6 +102,15 @@ namespace Landavel.Tests
         public void DeletePressedTwiceRemovesTheAccount()
         {
             string nick = Register(2);
+            string key = AccountKey;
+            // After a login elsewhere the server deletes nothing: back to login, the save kept.
+            Post("action", "login", "nick", nick, "password", "secret1");
+            Settings();
+            Click("계정 삭제");
+            Click("정말 삭제");
+            Assert.Contains("다른 곳에서 로그인해 접속이 끊겼어요.", Shown);
+            Assert.Equal(2, Saved(key).Stage);
+            Submit("로그인", nick, "secret1");
             Settings();
             Click("계정 삭제");
             Assert.Equal(1, Games);
