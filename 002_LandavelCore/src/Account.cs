@@ -15,11 +15,11 @@ namespace Landavel.Core
         /// <summary>
         /// Only complete Hangul syllables match; lone jamo fail.
         /// </summary>
-        private static readonly Regex NickPattern = new Regex("^[가-힣a-zA-Z0-9]+$");
+        private static readonly Regex NickPattern = new Regex("^[가-힣a-zA-Z0-9]+\\z");
         /// <summary>
         /// Printable ASCII only; space and non-ASCII characters are rejected.
         /// </summary>
-        private static readonly Regex PasswordPattern = new Regex("^[\\x21-\\x7e]+$");
+        private static readonly Regex PasswordPattern = new Regex("^[\\x21-\\x7e]+\\z");
 
         /// <summary>
         /// Returns null when valid, otherwise the message to show.

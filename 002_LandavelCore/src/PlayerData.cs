@@ -765,6 +765,10 @@ namespace Landavel.Core
             MissionProgress = Fit(MissionProgress, Balance.Missions.Length);
             MissionClaimed = Fit(MissionClaimed, Balance.Missions.Length);
             ShopUsed = Fit(ShopUsed, Balance.Shop.Length);
+            GearLevels = Fit(GearLevels, Balance.GearSlots.Length);
+            GearGrades = Fit(GearGrades, Balance.GearSlots.Length);
+            GearStars = Fit(GearStars, Balance.GearSlots.Length);
+            GearFails = Fit(GearFails, Balance.GearSlots.Length);
             PotKinds = Fit(PotKinds, Balance.GearSlots.Length);
             PotGrades = Fit(PotGrades, Balance.GearSlots.Length);
             PotPendKinds = Fit(PotPendKinds, Balance.GearSlots.Length);
@@ -772,6 +776,9 @@ namespace Landavel.Core
             PotFails = Fit(PotFails, Balance.GearSlots.Length);
             BuffTime = Fit(BuffTime, Balance.Buffs.Length);
             BuffUsed = Fit(BuffUsed, Balance.Buffs.Length);
+            CompanionLevels = Fit(CompanionLevels, Balance.Companions.Length);
+            CompanionCopies = Fit(CompanionCopies, Balance.Companions.Length);
+            CompanionSubs = Fit(CompanionSubs, Balance.Companions.Length);
         }
 
         private static T[] Fit<T>(T[] array, int length)

@@ -160,6 +160,7 @@ namespace Landavel.Tests
             Assert.True(Account.UseServerSave(100, 100));
             Assert.False(Account.UseServerSave(101, 100));
             Assert.Equal("닉네임은 한글, 영문, 숫자만 쓸 수 있어요.", Account.CheckNick("ㅎㅎ"));
+            Assert.Equal("닉네임은 한글, 영문, 숫자만 쓸 수 있어요.", Account.CheckNick("abc\n"));
             Assert.Equal("비밀번호는 영문, 숫자, 기호만 쓸 수 있어요.", Account.CheckPassword("pass word"));
         }
     }

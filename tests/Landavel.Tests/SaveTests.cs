@@ -59,6 +59,25 @@ namespace Landavel.Tests
         }
 
         [Fact]
+        public void ASaveFromShorterGearAndCompanionTablesLoadsIntoFullOnes()
+        {
+            var old = Veteran(150);
+            old.GearLevels = new[] { 100, 100, 100, 100, 100, 100 };
+            old.GearGrades = old.GearStars = old.GearFails = new int[6];
+            old.CompanionLevels = new[] { 1, 0 };
+            old.CompanionCopies = new int[2];
+            old.CompanionSubs = new bool[2];
+            Guest(old);
+            Boot();
+            Click("장비");
+            Click("동료");
+            Click("10회");
+            var loaded = Saved();
+            Assert.Equal((Balance.GearSlots.Length, Balance.Companions.Length), (loaded.GearFails.Length, loaded.CompanionSubs.Length));
+            Assert.Equal(100, loaded.GearLevels[5]);
+        }
+
+        [Fact]
         public void ABrokenSaveIsKeptAsideAndPlayStartsFresh()
         {
             Prefs(new Dictionary<string, string> { ["account_mode"] = "guest", ["save_v1"] = "{\"Stage\": 7," });
