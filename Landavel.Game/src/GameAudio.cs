@@ -4,7 +4,7 @@ using Landavel.Core;
 namespace Landavel.Game
 {
     /// <summary>
-    /// 전투 효과음과 구간별 배경 음악을 코드로 합성해 낸다(설계 §11.2).
+    /// 전투 효과음과 구간별 배경 음악을 코드로 합성해 낸다.
     /// </summary>
     public class GameAudio : MonoBehaviour
     {
@@ -12,7 +12,7 @@ namespace Landavel.Game
         const string MusicKey = "bgm_volume";
         const int Rate = 22050;
 
-        // 같은 소리를 너무 잦게 재생하면 건너뛴다(진화 보고서 #3, #6).
+        // 같은 소리를 너무 잦게 재생하면 건너뛴다.
         const float MinGap = 0.07f;
 
         enum Sfx { Hit, Crit, Skill, Kill, Hurt, Level, Clear, Fail, Click }
@@ -27,10 +27,10 @@ namespace Landavel.Game
         int musicRegion = -1;
         AutoBattle battle;
 
-        /// <summary>이쪽에서 직접 정한 소리 크기(0~1). 기본 50%(설계 §11.5 C-SET-01).</summary>
+        /// <summary>이쪽에서 직접 정한 소리 크기(0~1). 기본 50%.</summary>
         public double Volume { get; private set; }
 
-        /// <summary>음악(스테이지 전용, 설계 §11.3) 크기.</summary>
+        /// <summary>음악(스테이지 전용) 크기.</summary>
         public double MusicVolume { get; private set; }
 
         /// <summary>지금 음악이 나는지(곡이 바뀌어도 계속 돈다). 확인하려고 노출한다.</summary>
@@ -69,7 +69,7 @@ namespace Landavel.Game
                 Melody("level", 0.09f, 0.6f, 523f, 659f, 784f, 1047f),     // 레벨업
                 Melody("clear", 0.12f, 0.65f, 659f, 784f, 988f, 1319f),    // 도전 통과
                 Melody("fail", 0.16f, 0.55f, 392f, 330f, 247f),            // 도전 실패 — 내림
-                Tone("click", 0.04f, 880f, 700f, 0.35f, 0f)  // 버튼 손맛(설계 §11.1)
+                Tone("click", 0.04f, 880f, 700f, 0.35f, 0f)  // 버튼 손맛
             };
             lastPlayed = new float[clips.Length];
             // -1 marks a sound never played, so its first play is never throttled, even while
@@ -89,7 +89,7 @@ namespace Landavel.Game
 
             // This is assigned, not added, so after a restart only the newest GameAudio answers
             // clicks.
-            UiKit.Clicked = () => Play(Sfx.Click);                               // 버튼을 누를 때(설계 §11.1)
+            UiKit.Clicked = () => Play(Sfx.Click);                               // 버튼을 누를 때
         }
 
         /// <summary>버튼에서 부른다: 1=한 칸 크게, -1=한 칸 작게.</summary>
@@ -177,7 +177,7 @@ namespace Landavel.Game
             source.PlayOneShot(clips[key], (float)Volume);
         }
 
-        /// <summary>만든 소리 — 이름과 길이와 들리는 세기(진화 보고서 #2).</summary>
+        /// <summary>만든 소리 — 이름과 길이와 들리는 세기.</summary>
         public string DescribeClips()
         {
             var parts = new string[clips.Length];

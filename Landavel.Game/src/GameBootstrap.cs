@@ -8,8 +8,8 @@ using Landavel.Core;
 namespace Landavel.Game
 {
     /// <summary>
-    /// 게임을 켜자마자 자동전투가 돌고, 떠나 있는 동안의 보상은 다시 들어왔을 때 지급/확인받는다
-    /// (설계 문서 §3.1-A/§3.4.3). 로그인을 지나 켜지며, 로컬 저장 키는 계정마다 따로 둔다(설계 §8.4.5).
+    /// 게임을 켜자마자 자동전투가 돌고, 떠나 있는 동안의 보상은 다시 들어왔을 때 지급/확인받는다.
+    /// 로그인을 지나 켜지며, 로컬 저장 키는 계정마다 따로 둔다.
     /// </summary>
     public class GameBootstrap : MonoBehaviour
     {
@@ -23,7 +23,7 @@ namespace Landavel.Game
         /// <summary>
         /// Saves happen every 10 s, so six of them make 60 s.
         /// </summary>
-        const int UploadEverySaves = 6;            // 60초마다 어느 계정이든 올린다(설계 §8.4.5)
+        const int UploadEverySaves = 6;            // 60초마다 어느 계정이든 올린다
 
         // 로그인 화면이 돌아가는 동안에는 이 오브젝트가 없어 남길 데가 없으니 정적이다.
         static string pendingNotice;
@@ -84,7 +84,7 @@ namespace Landavel.Game
             pendingNotice = null;
         }
 
-        /// <summary>손님으로 시작한다 — 서버와 말이 오가지 않고, 결과는 이 기기에만 남는다(설계 §8.4.5).</summary>
+        /// <summary>손님으로 시작한다 — 서버와 말이 오가지 않고, 결과는 이 기기에만 남는다.</summary>
         void EnterGuest(LoginScreen login)
         {
             PlayerPrefs.SetString(ModeKey, ModeGuest);
@@ -105,7 +105,7 @@ namespace Landavel.Game
 
             if (created)
             {
-                // 손님으로 오래 놀다 만들어도 진행을 잊지 않게 이어받는다(설계 §8.4.5).
+                // 손님으로 오래 놀다 만들어도 진행을 잊지 않게 이어받는다.
                 string guest = PlayerPrefs.GetString(SaveKey, "");
                 if (guest.Length > 0)
                 {
@@ -141,7 +141,7 @@ namespace Landavel.Game
         void StartGame()
         {
             player = LoadFrom(CurrentKey);
-            player.RollDay(DateTime.Now);     // 자정을 넘겼으면 오늘 횟수로 새로 시작한다(설계 §9.1.10)
+            player.RollDay(DateTime.Now);     // 자정을 넘겼으면 오늘 횟수로 새로 시작한다
             battle = new AutoBattle(player, 0);
             battle.EntryUsed += Save;            // 도전에 들어갔으니 다시 쌓을 때까지 임시 저장본에 둔다
 
@@ -184,11 +184,11 @@ namespace Landavel.Game
             if (battle == null) return;
             // Save must run before Upload, because the upload sends the string in PlayerPrefs, not
             // the player in memory.
-            if (paused) { Save(); Upload(); return; }   // 백그라운드 진입 시 강제 저장(설계 §9.2.2)
-            GrantOffline();                              // 복귀 시 오프라인 보상(설계 §3.4.3)
+            if (paused) { Save(); Upload(); return; }   // 백그라운드 진입 시 강제 저장
+            GrantOffline();                              // 복귀 시 오프라인 보상
         }
 
-        /// <summary>최신 저장본을 서버에 올린다. 응답이 없어도 기기 저장은 이미 끝나 있다(설계 §8.4.5/#10).</summary>
+        /// <summary>최신 저장본을 서버에 올린다. 응답이 없어도 기기 저장은 이미 끝나 있다.</summary>
         void Upload()
         {
             if (accountToken == null || uploading || leaving) return;
@@ -199,7 +199,7 @@ namespace Landavel.Game
             StartCoroutine(AccountClient.Call("save", SaveFields(), reply =>
             {
                 uploading = false;
-                if (reply.Expired)   // 다른 곳에서 같은 계정으로 들어옴(설계 §8.4.8)
+                if (reply.Expired)   // 다른 곳에서 같은 계정으로 들어옴
                 {
                     pendingNotice = reply.error;
                     ForgetAccount();
@@ -211,7 +211,7 @@ namespace Landavel.Game
         Dictionary<string, string> SaveFields() =>
             new() { { "token", accountToken }, { "data", PlayerPrefs.GetString(CurrentKey, "") } };
 
-        /// <summary>로그아웃(설계 §8.4.8) — 저장을 올리며 서버에 남은 세션도 끊는다.</summary>
+        /// <summary>로그아웃 — 저장을 올리며 서버에 남은 세션도 끊는다.</summary>
         IEnumerator LogOut()
         {
             if (leaving) yield break;
@@ -312,7 +312,7 @@ namespace Landavel.Game
             if (battle != null) Save();
         }
 
-        /// <summary>저장 지우기(설계 §9.4.3) — 저장 전부를 기본값으로 되돌리고 처음부터 진행한다.</summary>
+        /// <summary>저장 지우기 — 저장 전부를 기본값으로 되돌리고 처음부터 진행한다.</summary>
         void EraseSave()
         {
             erased = true;
