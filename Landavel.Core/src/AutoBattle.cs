@@ -257,9 +257,9 @@ namespace Landavel.Core
             // no dungeon and the stage rule applies again.
             int kind = DungeonKind, level = Player.DungeonLevelOf(DungeonDamage);
             DungeonKind = -1;
-            int tickets = Player.GrantDungeon(kind, level);
+            int amount = Player.GrantDungeon(kind, level);
             RebuildField();
-            DungeonFinished?.Invoke(kind, level, tickets);
+            DungeonFinished?.Invoke(kind, level, amount);
         }
 
         public void RebuildField()
@@ -284,7 +284,7 @@ namespace Landavel.Core
         public event Action<Monster, double> MonsterRemoved;
         public event Action<GearDrop> GearDropped;
         public event Action<int> TicketsGained;
-        /// <summary>던전 종류, 달성 단계, 받은 입장권</summary>
+        /// <summary>던전 종류, 달성 단계, 받은 보상 수</summary>
         public event Action<int, int, int> DungeonFinished;
         public event Action HeroMoved;
         public event Action CompanionAttacked;

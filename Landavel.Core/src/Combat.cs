@@ -25,7 +25,7 @@ namespace Landavel.Core
         /// Caps at max, not at 1, after NonNegative, so the result always lies in [0, max] and NaN
         /// becomes 0.
         /// </summary>
-        private static double Clamp01(double v, double max)
+        private static double ClampToMax(double v, double max)
         {
             return Math.Min(max, NonNegative(v));
         }
@@ -33,7 +33,7 @@ namespace Landavel.Core
         /// <summary>치명 확률: 기본 5% + 치명타 확률 합산% (최대 100%)</summary>
         public static double CritRate(StatBonus b)
         {
-            return Clamp01(BaseCritRate + b.CritRate, MaxCritRate);
+            return ClampToMax(BaseCritRate + b.CritRate, MaxCritRate);
         }
 
         /// <summary>치명타 피해: 기본 50% + 치명타 피해 합산% (별도 곱연산)</summary>
@@ -45,7 +45,7 @@ namespace Landavel.Core
         /// <summary>방어 관통 상한 80%</summary>
         public static double Penetration(StatBonus b)
         {
-            return Clamp01(b.Penetration, MaxPenetration);
+            return ClampToMax(b.Penetration, MaxPenetration);
         }
 
         /// <summary>기본 명중 100 + 명중 합산%</summary>
@@ -57,7 +57,7 @@ namespace Landavel.Core
         /// <summary>쿨감 합산 최대 40%</summary>
         public static double CooldownReduction(StatBonus b)
         {
-            return Clamp01(b.CooldownReduction, MaxCooldownReduction);
+            return ClampToMax(b.CooldownReduction, MaxCooldownReduction);
         }
 
         /// <summary>공격 속도는 합연산입니다. 공격 간격은 0.2초 밑으로 내려가지 않습니다.</summary>
@@ -73,7 +73,7 @@ namespace Landavel.Core
         /// <summary>방어 계수. 방어 관통은 방어력 참조량만 낮춥니다.</summary>
         public static double DefenseFactor(double constant, double defense, double penetration)
         {
-            double effectiveDefense = NonNegative(defense) * (1.0 - Clamp01(penetration, MaxPenetration));
+            double effectiveDefense = NonNegative(defense) * (1.0 - ClampToMax(penetration, MaxPenetration));
             // Assumes a positive constant, so the factor lies in (0, 1]. Constant 100, defense 100
             // and penetration 0.5 give effective defense 50 and a factor of 100/150 = 0.667.
             return constant / (constant + effectiveDefense);

@@ -8,15 +8,12 @@ namespace Landavel.Core
     public class PatchNote
     {
         public readonly int Number;
-        public readonly string Version;
+        public readonly string Title;
         public readonly string[] Lines;
-        /// <summary>
-        /// In the entries below, Version holds the patch title text.
-        /// </summary>
-        public PatchNote(int number, string version, params string[] lines)
+        public PatchNote(int number, string title, params string[] lines)
         {
             Number = number;
-            Version = version;
+            Title = title;
             // Keeps the array passed in as is. An empty call leaves a zero-length array.
             Lines = lines;
         }

@@ -61,7 +61,7 @@ namespace Landavel.Game
 
             clips = new[]
             {
-                Tone("hit", MinGap, 520f, 260f, 0.50f, 0.45f),             // 치기(일반)
+                Tone("hit", 0.07f, 520f, 260f, 0.50f, 0.45f),             // 치기(일반)
                 Tone("crit", 0.11f, 900f, 420f, 0.70f, 0.40f),             // 크리티컬 — 짧고 높다
                 Tone("skill", 0.28f, 300f, 1100f, 0.65f, 0.25f),           // 스킬 — 기합 섞인 긴 음
                 Tone("kill", 0.12f, 440f, 880f, 0.55f, 0f),                // 처치 마무리

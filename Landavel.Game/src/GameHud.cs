@@ -660,9 +660,9 @@ public class GameHud : MonoBehaviour {
 		gearWindow = box.gameObject;
 		// The locked message and the content occupy the same space. UpdateGear shows exactly one
 		// of them, based on GearUnlocked.
-		var lockedScroll = UiKit.Fill(ui.Rect("Locked", box), 30, 30, 30, 90);
-		ui.Label(lockedScroll, "장비는 스테이지 21에서 열립니다.\n엘리트 몬스터가 장비를 떨어뜨립니다.", 30, Sub, TextAnchor.MiddleCenter, false);
-		gearLocked = lockedScroll.gameObject;
+		var locked = UiKit.Fill(ui.Rect("Locked", box), 30, 30, 30, 90);
+		ui.Label(locked, "장비는 스테이지 21에서 열립니다.\n엘리트 몬스터가 장비를 떨어뜨립니다.", 30, Sub, TextAnchor.MiddleCenter, false);
+		gearLocked = locked.gameObject;
 		var content = UiKit.Fill(ui.Rect("Content", box), 0, 0, 0, 84);
 		gearContent = content.gameObject;
 		var head = ui.Rect("Head", content);
@@ -960,19 +960,19 @@ public class GameHud : MonoBehaviour {
 				: new Color32(gc.r, gc.g, gc.b, (byte)(has ? 34 : 0));
 		}
 		int sel = selectedCompanion;
-		var c2 = Balance.Companions[sel];
+		var chosen = Balance.Companions[sel];
 		bool owned = player.HasCompanion(sel);
 		// Clamped to level 1 so a companion that isn't owned still previews its base effect, not a
 		// level-0 one.
-		int lvv = Math.Max(1, player.CompanionLevels[sel]);
-		double eff = Balance.CompanionEffect(sel, lvv);
-		companionName.text = c2.Name;
-		companionName.color = GradeColors[c2.Grade];
+		int level = Math.Max(1, player.CompanionLevels[sel]);
+		double eff = Balance.CompanionEffect(sel, level);
+		companionName.text = chosen.Name;
+		companionName.color = GradeColors[chosen.Grade];
 		// The owned effect is shown as a fifth of the equipped effect. An equip effect of 0.05
 		// reads 5% equipped and 1% owned.
-		companionInfo.text = "장착 효과  " + c2.StatName + " +" + (eff * 100).ToString("0.#") + "%\n" +
-			"보유 효과  " + c2.StatName + " +" + (eff * 0.2 * 100).ToString("0.#") + "%\n" +
-			"메인 공격  공격력의 " + (Balance.CompanionPower(sel, lvv) * 100).ToString("0") + "%, " + 1.5 + "초마다";
+		companionInfo.text = "장착 효과  " + chosen.StatName + " +" + (eff * 100).ToString("0.#") + "%\n" +
+			"보유 효과  " + chosen.StatName + " +" + (eff * 0.2 * 100).ToString("0.#") + "%\n" +
+			"메인 공격  공격력의 " + (Balance.CompanionPower(sel, level) * 100).ToString("0") + "%, " + 1.5 + "초마다";
 		companionMainBtn.interactable = owned && player.MainCompanion != sel;
 		companionMainText.text = player.MainCompanion == sel ? "메인 중" : "메인";
 		// The sub button stays usable on a current sub so it can be removed, even when all sub
@@ -1523,7 +1523,7 @@ public class GameHud : MonoBehaviour {
 			for (int i = 0; i < Mathf.Min(3, Notices.Patches.Length); i++)
 			{
 				var note = Notices.Patches[i];
-				text.Append("<b>" + note.Number + "차 · " + note.Version + "</b>\n");
+				text.Append("<b>" + note.Number + "차 · " + note.Title + "</b>\n");
 				foreach (string line in note.Lines)
 					text.Append("· " + line + "\n");
 				text.Append('\n');
