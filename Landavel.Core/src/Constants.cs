@@ -3,7 +3,7 @@ namespace Landavel.Core
     /// <summary>Monster grade: gold mult / exp mult / drop mult / defense ratio.</summary>
     public enum MonsterGrade { Normal, Elite, Guardian, MidBoss, RegionBoss }
 
-    /// <summary>Scroll buff types.</summary>
+    /// <summary>Sunshine buff types.</summary>
     public enum Buff { Power, Swift, Bounty }
 
     /// <summary>Mission types.</summary>
@@ -19,7 +19,7 @@ namespace Landavel.Core
         Penetration, Skill, Regen, Cooldown, MaxMp
     }
 
-    /// <summary>Companion (pet) summon gimmicks, index 0..25.</summary>
+    /// <summary>Monster gimmicks, index 0..25.</summary>
     public enum Gimmick
     {
         /// <summary>
@@ -31,7 +31,7 @@ namespace Landavel.Core
         Gust, Steam, Drain, Pinch, Scorch, Lull
     }
 
-    /// <summary>Deep-water chase heavy rain rule.</summary>
+    /// <summary>Rules of the deep stages.</summary>
     public enum DeepRule { None, Rain, Wind, Slip, Fog, Storm }
 
     /// <summary>Companion bonus stat, index 0..7.</summary>
@@ -43,7 +43,7 @@ namespace Landavel.Core
         Normal, CritRate, Hp, Speed, Damage, Boss, CritDamage, Final
     }
 
-    /// <summary>Lucky-draw reward kinds.</summary>
+    /// <summary>Reward kinds of dungeons, missions and the shop.</summary>
     public enum RewardKind { Tickets, CompanionTickets, Scrolls, Stones, Medals, Cubes }
 
     /// <summary>Character-level potential stats.</summary>

@@ -1,6 +1,6 @@
 namespace Landavel.Core;
 
-/// <summary>Hasil serangan raid.</summary>
+/// <summary>Result of a raid.</summary>
 public readonly struct RaidResult
 {
     public readonly int Level;

@@ -1,6 +1,6 @@
 namespace Landavel.Core;
 
-/// <summary>Definisi skill (data statis).</summary>
+/// <summary>Skill definition (static data).</summary>
 public class SkillDef
 {
     public readonly string Name;
