@@ -12,14 +12,14 @@ namespace Landavel.Core
         public readonly PlayerData Player;
         public double Hp;
         public double Mp;
-        public readonly double[] SkillCooldowns = new double[4];
+        public readonly double[] SkillCooldowns = new double[Balance.SkillSlots];
         public bool AutoSkill = true;
         /// <summary>준비되면 자동으로 다음 관문에 도전</summary>
         public bool AutoChallenge = true;
         public readonly List<Monster> Monsters = new List<Monster>();
         public Monster Primary { get; private set; }
         public double HeroX { get; private set; }
-        public double HeroY { get; private set; } = -1.05;
+        public double HeroY { get; private set; } = Field.FloorY;
         public MonsterGrade Grade { get; private set; }
         public bool InChallenge { get; private set; }
         public double ChallengeTime { get; private set; }
@@ -78,7 +78,7 @@ namespace Landavel.Core
         /// <summary>
         /// Example: cooldown 10, reduction 0.2, Wind gives 10 × 0.8 × 1.3 = 10.4.
         /// </summary>
-        public double CooldownOf(int i) => Player.SkillAt(i).Cooldown * (1 - Combat.CooldownReduction(Player.Total)) * (ActiveRule == DeepRule.Wind ? 1.3 : 1);
+        public double CooldownOf(int i) => Player.SkillAt(i).Cooldown * (1 - Combat.CooldownReduction(Player.Total)) * (ActiveRule == DeepRule.Wind ? Balance.DeepWindCooldown : 1);
 
         /// <summary>
         /// Slots past the base skill table unlock by job tier, not by level.
@@ -114,17 +114,17 @@ namespace Landavel.Core
             Hp = Player.MaxHp;
             attackTimer = 0;
             // 지역 보스만 지역별 패턴을 쓴다
-            Primary = NewMonster(-1, 1.9, -1.05, grade, -1, m =>
+            Primary = NewMonster(-1, Field.ChallengeX, Field.FloorY, grade, -1, m =>
             {
                 m.IsChallenger = true;
                 m.BossRegion = Balance.ThemeOf(Player.Stage);
-                if (ActiveRule == DeepRule.Storm) m.AtkMul *= 1.3;
-                m.BossPattern = grade == MonsterGrade.RegionBoss && m.BossRegion <= 7;
-                if (m.BossRegion > 4) m.BindTimer = 8;
-                if (m.BossPattern && m.BossRegion == 3) m.Evasion = 60;
+                if (ActiveRule == DeepRule.Storm) m.AtkMul *= Balance.DeepStormAttack;
+                m.BossPattern = grade == MonsterGrade.RegionBoss && m.BossRegion <= Balance.LastBossRegion;
+                if (m.BossRegion > Balance.StormRegion) m.BindTimer = Balance.LateBossEvery;
+                if (m.BossPattern && m.BossRegion == Balance.SwampRegion) m.Evasion = Balance.SwampEvasion;
             });
             Grade = grade;
-            MoveHero(0.55, -1.05);
+            MoveHero(0.55, Field.FloorY);
             return true;
         }
 
@@ -135,14 +135,14 @@ namespace Landavel.Core
             Player.UseDungeon(kind);
             EntryUsed?.Invoke();
             DungeonKind = kind;
-            DungeonTime = 30;
+            DungeonTime = Balance.DungeonTime;
             DungeonDamage = 0;
             ResetForArena();
             // Spot -1 never blocks a field spot. The huge interval means the dummy never gets to
             // attack.
-            Primary = NewMonster(-1, 1.9, -1.05, MonsterGrade.MidBoss, 0, m => { m.Dummy = true; m.AttackInterval = 1e12; });
+            Primary = NewMonster(-1, Field.ChallengeX, Field.FloorY, MonsterGrade.MidBoss, 0, m => { m.Dummy = true; m.AttackInterval = 1e12; });
             Grade = MonsterGrade.MidBoss;
-            MoveHero(0.55, -1.05);
+            MoveHero(0.55, Field.FloorY);
             return true;
         }
 
@@ -160,21 +160,21 @@ namespace Landavel.Core
             // stage and no deep rule applies.
             InRaid = true;
             RaidLevel = Player.RaidBest + 1;
-            RaidTime = 60;
+            RaidTime = Balance.RaidTime;
             stormTick = 1;
             ResetForArena();
-            Primary = NewMonster(-1, 1.9, -1.05, MonsterGrade.RegionBoss, 0, m =>
+            Primary = NewMonster(-1, Field.ChallengeX, Field.FloorY, MonsterGrade.RegionBoss, 0, m =>
             {
                 m.Raid = m.BossPattern = true;
                 // 100 matches none of the regional checks that run after the Raid check, such as
                 // the region 3 darkness or the region 2 shield stun.
-                m.BossRegion = 100; // 여왕 패턴용
+                m.BossRegion = Balance.RaidRegion; // 여왕 패턴용
                 // This triples the max first, then copies it into Hp, so the boss starts at full
                 // tripled health.
-                m.Hp = m.MaxHp *= 3;  // 체력 세 배
+                m.Hp = m.MaxHp *= Balance.RaidHpMul;  // 체력 세 배
             });
             Grade = MonsterGrade.RegionBoss;
-            MoveHero(0.55, -1.05);
+            MoveHero(0.55, Field.FloorY);
             return true;
         }
 
@@ -194,8 +194,8 @@ namespace Landavel.Core
         {
             ClearField();
             ResetForArena();
-            TowerTime = 45;
-            for (int i = 0; i < 3; i++)
+            TowerTime = Balance.TowerTime;
+            for (int i = 0; i < Balance.TowerMonsters; i++)
             {
                 // Each tower monster gets its own theme stage for gimmick choice; resetting it to
                 // 0 afterwards lets later spawns use FightStage.
@@ -267,7 +267,7 @@ namespace Landavel.Core
             ClearField();
             // Six spawns, fewer if free spots run out, since SpawnNormal skips when the field is
             // full.
-            for (int i = 0; i < 6; i++) SpawnNormal();
+            for (int i = 0; i < Balance.FieldMonsters; i++) SpawnNormal();
             PickTarget();
         }
 
@@ -297,11 +297,11 @@ namespace Landavel.Core
         public bool Bursting => BurstTime > 0;
 
         /// <summary>시험용으로 폭주를 바로 10초 시작한다</summary>
-        public void StartBurstForTest() { BurstGauge = 0; BurstTime = 10; BurstStarted?.Invoke(); }
+        public void StartBurstForTest() { BurstGauge = 0; BurstTime = Balance.BurstSeconds; BurstStarted?.Invoke(); }
         /// <summary>
         /// Example: a buff multiplier of 1 gives 0.30 seconds, or 0.20 during a burst.
         /// </summary>
-        public double MoveDuration => 0.30 * Player.BuffMoveMul * (Bursting ? 2.0 / 3 : 1);
+        public double MoveDuration => Balance.HeroMoveTime * Player.BuffMoveMul * (Bursting ? 2.0 / 3 : 1);
 
         /// <summary>동료의 타격을 나타내는 스킬 번호</summary>
         public const int CompanionHit = -2;
@@ -346,7 +346,7 @@ namespace Landavel.Core
             int spot = empty[rng.Next(empty.Count)];
             var grade = MonsterGrade.Normal;
             // Every 20 counted kills, the next spawn is an elite and the counter restarts.
-            if (killsSinceElite >= 20) { grade = MonsterGrade.Elite; killsSinceElite = 0; }
+            if (killsSinceElite >= Balance.KillsPerElite) { grade = MonsterGrade.Elite; killsSinceElite = 0; }
             NewMonster(spot, Field.Spots[spot].X, Field.Spots[spot].Y, grade);
         }
 
@@ -364,17 +364,17 @@ namespace Landavel.Core
                 // 역할에 따라 체력, 공격, 공격 간격이 달라진다
                 var r = Balance.RoleOf(FightStage, kind);
                 m.Hp = m.MaxHp = hp * r.HpMul;
-                m.AtkMul = r.AtkMul * (ActiveRule == DeepRule.Storm ? 1.3 : 1);
+                m.AtkMul = r.AtkMul * (ActiveRule == DeepRule.Storm ? Balance.DeepStormAttack : 1);
                 m.AttackInterval = r.Interval;
                 // 탑에서는 몬스터마다 정한 테마로 기믹을 고른다
                 int theme = towerThemeStage > 0 ? towerThemeStage : FightStage;
                 m.Gimmick = Balance.GimmickOf(theme, kind);
-                if (m.Gimmick == Gimmick.Evade) m.Evasion = 60;
-                if (Balance.ThemeOf(theme) == 3) m.Evasion = 60;
-                if (m.Gimmick == Gimmick.Guard) m.GuardTimer = 8;
-                if (m.Gimmick == Gimmick.Hard) m.DefenseRatio = 0.9;
-                if (m.Gimmick == Gimmick.Heal) m.HealTimer = 5;
-                if (m.Gimmick == Gimmick.Shield) { m.Shield = m.MaxHp * 0.20; m.ShieldTimer = 10; }
+                if (m.Gimmick == Gimmick.Evade) m.Evasion = Balance.EvadeEvasion;
+                if (Balance.ThemeOf(theme) == Balance.SwampRegion) m.Evasion = Balance.SwampEvasion;
+                if (m.Gimmick == Gimmick.Guard) m.GuardTimer = Balance.GuardEvery;
+                if (m.Gimmick == Gimmick.Hard) m.DefenseRatio = Balance.GolemDefense;
+                if (m.Gimmick == Gimmick.Heal) m.HealTimer = Balance.HealEvery;
+                if (m.Gimmick == Gimmick.Shield) { m.Shield = m.MaxHp * Balance.ShieldRatio; m.ShieldTimer = Balance.ShieldEvery; }
             }
             setup?.Invoke(m);
             m.AttackTimer = m.AttackInterval;
@@ -406,15 +406,15 @@ namespace Landavel.Core
             Primary = best; attackTimer = 0;
             if (best == null) return;
             Grade = best.Grade;
-            if (Math.Abs(best.Y - HeroY) < 1e-6 && Math.Abs(best.X - HeroX) <= 1.5)
+            if (Math.Abs(best.Y - HeroY) < 1e-6 && Math.Abs(best.X - HeroX) <= Balance.AggroRange)
                 return;
             // The hero stands 0.72 away on its own side of the target, or on the other side if
             // that spot is beyond |x| 5 or off a surface. Example: hero at 0, target at 3, stand
             // at 2.28.
             int side = HeroX <= best.X ? -1 : +1;
-            double spotX = best.X + side * 0.72;
-            if (Math.Abs(spotX) > 5 || !Field.OnSurface(spotX, best.Y))
-                spotX = best.X - side * 0.72;
+            double spotX = best.X + side * Field.StandOff;
+            if (Math.Abs(spotX) > Field.MaxHeroX || !Field.OnSurface(spotX, best.Y))
+                spotX = best.X - side * Field.StandOff;
             MoveHero(spotX, best.Y);
         }
 
@@ -431,7 +431,7 @@ namespace Landavel.Core
             for (int i = 0; i < SkillCooldowns.Length; i++) SkillCooldowns[i] = Math.Max(0, SkillCooldowns[i] - dt);
             // Wet and Rain each halve regeneration, so both together give a quarter. Example: 4
             // per second becomes 1.
-            Mp = Math.Min(Player.MaxMp, Mp + Player.MpRegen * (WetTime > 0 ? 0.5 : 1) * (ActiveRule == DeepRule.Rain ? 0.5 : 1) * dt);
+            Mp = Math.Min(Player.MaxMp, Mp + Player.MpRegen * (WetTime > 0 ? Balance.WetMpRegen : 1) * (ActiveRule == DeepRule.Rain ? Balance.DeepRainMp : 1) * dt);
             ChallengeRetry = Math.Max(0, ChallengeRetry - dt);
             SlowTime = Math.Max(0, SlowTime - dt);
             BiteTime = Math.Max(0, BiteTime - dt);
@@ -451,7 +451,7 @@ namespace Landavel.Core
             Hp = Math.Min(Player.MaxHp, Hp + Player.MaxHp * Player.Total.HpRegen * dt);
 
             // 안개 규칙은 체력을 조금씩 깎지만 1 아래로는 내리지 않는다
-            if (ActiveRule == DeepRule.Fog) Hp = Math.Max(Math.Min(Hp, 1), Hp - Player.MaxHp * 0.005 * dt);
+            if (ActiveRule == DeepRule.Fog) Hp = Math.Max(Math.Min(Hp, 1), Hp - Player.MaxHp * Balance.DeepFogPerSecond * dt);
 
             if (InChallenge)
             {
@@ -488,13 +488,13 @@ namespace Landavel.Core
                 attackTimer += dt;
                 // Slow adds 0.15 and Slip adds 0.2 to the interval penalty. Burst then divides the
                 // interval by 1.5.
-                double interval = Combat.AttackInterval(Player.Total, (SlowTime > 0 ? 0.15 : 0) + (ActiveRule == DeepRule.Slip ? 0.2 : 0)) / (Bursting ? 1.5 : 1);
+                double interval = Combat.AttackInterval(Player.Total, (SlowTime > 0 ? Balance.StickySlow : 0) + (ActiveRule == DeepRule.Slip ? Balance.DeepSlipSlow : 0)) / (Bursting ? Balance.BurstSpeedMul : 1);
                 // The while loop lets a long dt deliver several hits; it stops once the target
                 // dies and Primary becomes null.
                 while (attackTimer >= interval && MonsterAlive)
                 {
                     attackTimer -= interval;
-                    Strike(-1, 1.0, 2, 1.6);
+                    Strike(-1, 1.0, Balance.BasicTargets, Balance.BasicRange);
                 }
                 // 자동 스킬은 준비된 것부터 차례로 쓴다
                 if (AutoSkill)
@@ -516,9 +516,9 @@ namespace Landavel.Core
             int s = Player.MainCompanion;
             if (s < 0) return;
             companionTimer += dt;
-            while (companionTimer >= 1.5 && MonsterAlive)
+            while (companionTimer >= Balance.CompanionAttackInterval && MonsterAlive)
             {
-                companionTimer -= 1.5;
+                companionTimer -= Balance.CompanionAttackInterval;
                 // Primary is captured first because ApplyDamage can set it to null.
                 var m = Primary;
                 var result = RollHit(m, Balance.CompanionPower(s, Player.CompanionLevels[s]));
@@ -528,7 +528,7 @@ namespace Landavel.Core
             }
             // With no live target the timer is capped at 1.5, so at most one ready hit is held and
             // it fires as soon as a target appears.
-            companionTimer = Math.Min(companionTimer, 1.5);
+            companionTimer = Math.Min(companionTimer, Balance.CompanionAttackInterval);
         }
 
         /// <summary>
@@ -540,20 +540,20 @@ namespace Landavel.Core
             {
                 switch (m.Gimmick)
                 {
-                    case Gimmick.Regen: m.Hp = Math.Min(m.MaxHp, m.Hp + m.MaxHp * 0.03 * dt); break;
+                    case Gimmick.Regen: m.Hp = Math.Min(m.MaxHp, m.Hp + m.MaxHp * Balance.RegenPerSecond * dt); break;
                     case Gimmick.Shield:
                         m.ShieldTimer -= dt;
                         // The shield is replaced with 20% of max Hp, not added to, every 10
                         // seconds.
-                        if (m.ShieldTimer <= 0) { m.ShieldTimer = 10; m.Shield = m.MaxHp * 0.2; GimmickFired?.Invoke("보호막!", m); }
+                        if (m.ShieldTimer <= 0) { m.ShieldTimer = Balance.ShieldEvery; m.Shield = m.MaxHp * Balance.ShieldRatio; GimmickFired?.Invoke("보호막!", m); }
                         break;
                     case Gimmick.Heal:
                         m.HealTimer -= dt;
                         if (m.HealTimer <= 0)
                         {
-                            m.HealTimer = 5;
+                            m.HealTimer = Balance.HealEvery;
                             foreach (var o in Monsters)
-                                if (o.DistanceTo(m.X, m.Y) <= 3) o.Hp = Math.Min(o.MaxHp, o.Hp + o.MaxHp * 0.1);
+                                if (o.DistanceTo(m.X, m.Y) <= Balance.HealRange) o.Hp = Math.Min(o.MaxHp, o.Hp + o.MaxHp * Balance.HealRatio);
                             GimmickFired?.Invoke("치유!", m);
                         }
                         break;
@@ -562,7 +562,7 @@ namespace Landavel.Core
                         m.GuardTimer -= dt;
                         // Damage is cut for a 2-second window every 8 seconds; the first window
                         // opens 8 seconds after spawn.
-                        if (m.GuardTimer <= 0) { m.GuardTimer = 8; m.GuardTime = 2; GimmickFired?.Invoke("반격 자세!", m); }
+                        if (m.GuardTimer <= 0) { m.GuardTimer = Balance.GuardEvery; m.GuardTime = Balance.GuardTime; GimmickFired?.Invoke("반격 자세!", m); }
                         break;
                 }
             }
@@ -592,7 +592,7 @@ namespace Landavel.Core
             // poison resets PoisonTime but not the tick phase.
             if (poisonTick > 1e-9) return false;
             poisonTick++;
-            return TakeBlast(Player.MaxHp * 0.02);
+            return TakeBlast(Player.MaxHp * Balance.PoisonPerSecond);
         }
         private bool TickMark(double dt)
         {
@@ -612,9 +612,9 @@ namespace Landavel.Core
             // The Raid check must come first, because the raid boss carries region 100, which
             // would otherwise fall into the late-boss branch.
             if (boss.Raid) { TickQueen(boss, dt); return; }
-            if (boss.BossRegion > 4) { TickLateBoss(boss, dt); return; }
-            if (boss.BossRegion == 4) { TickRobot(boss, dt); return; }
-            if (boss.BossRegion == 3) { TickOctopus(boss, dt); return; }
+            if (boss.BossRegion > Balance.StormRegion) { TickLateBoss(boss, dt); return; }
+            if (boss.BossRegion == Balance.StormRegion) { TickRobot(boss, dt); return; }
+            if (boss.BossRegion == Balance.SwampRegion) { TickOctopus(boss, dt); return; }
             if (boss.BossRegion == 2) { TickDragon(boss); return; }
             if (boss.BossRegion == 1) { TickCloset(boss, dt); return; }
             TickDustKing(boss);
@@ -624,15 +624,15 @@ namespace Landavel.Core
         private void TickQueen(Monster boss, double dt)
         {
             double ratio = boss.Hp / boss.MaxHp;
-            if (!boss.Summoned && ratio <= 0.6) { boss.Summoned = true; GimmickFired?.Invoke("먹구름 소환!", boss); }
-            if (!boss.Enraged && ratio <= 0.3) { boss.Enraged = true; GimmickFired?.Invoke("폭풍!", boss); }
+            if (!boss.Summoned && ratio <= Balance.RaidCloudAt) { boss.Summoned = true; GimmickFired?.Invoke("먹구름 소환!", boss); }
+            if (!boss.Enraged && ratio <= Balance.RaidStormAt) { boss.Enraged = true; GimmickFired?.Invoke("폭풍!", boss); }
             if (boss.Enraged)
             {
                 // 1초마다 최대 체력의 3%
                 stormTick -= dt;
                 // stormTick starts at 1 on raid entry and only runs while enraged, so the first
                 // storm lands one second after enrage.
-                if (stormTick <= 1e-9) { stormTick += 1; TakeBlast(Player.MaxHp * 0.03); }
+                if (stormTick <= 1e-9) { stormTick += 1; TakeBlast(Player.MaxHp * Balance.RaidStormPerSecond); }
                 return;
             }
             if (!boss.Summoned) return;
@@ -640,7 +640,7 @@ namespace Landavel.Core
             if (boss.BindTimer > 0) return;
             // BindTimer starts at 0, so the first summon comes as soon as Hp reaches 60%, then
             // every 15 seconds into spots 3 and 4 if they are free. Summons stop once enraged.
-            boss.BindTimer = 15;
+            boss.BindTimer = Balance.RaidCloudEvery;
             for (int i = 0; i < 2; i++)
             {
                 int spot = 3 + i;
@@ -653,7 +653,7 @@ namespace Landavel.Core
         /// <summary>후반 보스: 체력이 30% 이하가 되면 공격 속도가 1.3배 빨라진다</summary>
         private void TickLateBoss(Monster boss, double dt)
         {
-            if (!boss.Enraged && boss.Hp / boss.MaxHp <= 0.3)
+            if (!boss.Enraged && boss.Hp / boss.MaxHp <= Balance.BossEnrageAt)
             {
                 boss.Enraged = true;
                 // Example: an interval of 2.0 becomes about 1.54. The Enraged flag keeps this from
@@ -665,25 +665,24 @@ namespace Landavel.Core
             if (boss.BindTimer > 0) return;
             // The first cycle comes 8 seconds after the challenge starts, since the challenge
             // seeds BindTimer with 8.
-            boss.BindTimer = 8;
-            if (boss.BossRegion == 5)
+            boss.BindTimer = Balance.LateBossEvery;
+            if (boss.BossRegion == Balance.RooftopRegion)
             {
-                BindTime = Math.Max(BindTime, 1.5);
+                BindTime = Math.Max(BindTime, Balance.RooftopGustBind);
                 GimmickFired?.Invoke("큰 돌풍!", boss);
             }
-            else if (boss.BossRegion == 6)
+            else if (boss.BossRegion == Balance.FactoryRegion)
             {
-                SlowTime = Math.Max(SlowTime, 3);
+                SlowTime = Math.Max(SlowTime, Balance.SteamTime);
                 GimmickFired?.Invoke("증기 폭발!", boss);
-                double dmg = HitDamage(boss, 1.5);
-                TakeBlast(dmg);
+                TakeBlast(HitDamage(boss, Balance.FactoryBlastMul));
             }
             else
             {
                 // This covers region 7, the only remaining region, since challenge bosses only get
                 // patterns up to region 7.
-                Mp = Math.Max(0, Mp - Player.MaxMp * 0.25);
-                boss.Hp = Math.Min(boss.MaxHp, boss.Hp + boss.MaxHp * 0.03);
+                Mp = Math.Max(0, Mp - Player.MaxMp * Balance.PalaceDrainMp);
+                boss.Hp = Math.Min(boss.MaxHp, boss.Hp + boss.MaxHp * Balance.PalaceHeal);
                 GimmickFired?.Invoke("왕의 흡수!", boss);
             }
         }
@@ -692,19 +691,19 @@ namespace Landavel.Core
         private void TickRobot(Monster boss, double dt)
         {
             double ratio = boss.Hp / boss.MaxHp;
-            if (!boss.Summoned && ratio <= 0.6)
+            if (!boss.Summoned && ratio <= Balance.RobotArmorAt)
             {
                 boss.Summoned = true;
-                boss.DefenseRatio = 0.9;
-                boss.GuardTimer = 8;
+                boss.DefenseRatio = Balance.RobotArmorDefense;
+                boss.GuardTimer = Balance.RobotArmorTime;
                 GimmickFired?.Invoke("방어 모드!", boss);
             }
             // If one hit crosses both thresholds, the guard is set and then at once overridden by
             // the enrage.
-            if (!boss.Enraged && ratio <= 0.3)
+            if (!boss.Enraged && ratio <= Balance.RobotHeatAt)
             {
                 boss.Enraged = true;
-                boss.DefenseRatio = 0.2;
+                boss.DefenseRatio = Balance.RobotHeatDefense;
                 GimmickFired?.Invoke("과열!", boss);
                 return;
             }
@@ -722,44 +721,44 @@ namespace Landavel.Core
         private void TickOctopus(Monster boss, double dt)
         {
             double ratio = boss.Hp / boss.MaxHp;
-            if (!boss.Summoned && ratio <= 0.6) { boss.Summoned = true; GimmickFired?.Invoke("다리 공격!", boss); }
-            if (!boss.Enraged && ratio <= 0.3) { boss.Enraged = true; GimmickFired?.Invoke("재생!", boss); }
-            if (boss.Enraged) boss.Hp = Math.Min(boss.MaxHp, boss.Hp + boss.MaxHp * 0.01 * dt);
+            if (!boss.Summoned && ratio <= Balance.OctopusLegsAt) { boss.Summoned = true; GimmickFired?.Invoke("다리 공격!", boss); }
+            if (!boss.Enraged && ratio <= Balance.OctopusRegenAt) { boss.Enraged = true; GimmickFired?.Invoke("재생!", boss); }
+            if (boss.Enraged) boss.Hp = Math.Min(boss.MaxHp, boss.Hp + boss.MaxHp * Balance.OctopusRegen * dt);
         }
 
         /// <summary>문어의 다리 공격 단계. 한 번에 여러 번 치지만 한 대는 약하다.</summary>
-        private static bool OctopusLegs(Monster m) => m.BossPattern && m.BossRegion == 3 && m.Summoned && !m.Enraged;
+        private static bool OctopusLegs(Monster m) => m.BossPattern && m.BossRegion == Balance.SwampRegion && m.Summoned && !m.Enraged;
 
         private void TickDragon(Monster boss)
         {
             double ratio = boss.Hp / boss.MaxHp;
             // This shield is granted once; breaking it stuns the boss for 3 seconds.
-            if (!boss.Summoned && ratio <= 0.6) { boss.Summoned = true; boss.Shield = boss.MaxHp * 0.30; GimmickFired?.Invoke("거품 보호막!", boss); }
-            if (!boss.Enraged && ratio <= 0.3) { boss.Enraged = true; GimmickFired?.Invoke("숨결 강화!", boss); }
+            if (!boss.Summoned && ratio <= Balance.DragonShieldAt) { boss.Summoned = true; boss.Shield = boss.MaxHp * Balance.DragonShieldRatio; GimmickFired?.Invoke("거품 보호막!", boss); }
+            if (!boss.Enraged && ratio <= Balance.DragonBreathAt) { boss.Enraged = true; GimmickFired?.Invoke("숨결 강화!", boss); }
         }
 
         private void TickCloset(Monster boss, double dt)
         {
             double ratio = boss.Hp / boss.MaxHp;
-            if (!boss.Enraged && ratio <= 0.3) { boss.Enraged = true; boss.Evasion = 43; GimmickFired?.Invoke("회피 태세!", boss); return; }
-            if (boss.Enraged || ratio > 0.6) return;
+            if (!boss.Enraged && ratio <= Balance.ClosetEvadeAt) { boss.Enraged = true; boss.Evasion = Balance.ClosetEvasion; GimmickFired?.Invoke("회피 태세!", boss); return; }
+            if (boss.Enraged || ratio > Balance.ClosetBindAt) return;
             boss.BindTimer -= dt;
             if (boss.BindTimer > 0) return;
             // Between 60% and 30% this binds the hero for 3 seconds every 10 seconds. The first
             // bind comes as soon as Hp reaches 60%, since BindTimer starts at 0.
-            boss.BindTimer = 10;
-            BindTime = 3;
+            boss.BindTimer = Balance.ClosetBindEvery;
+            BindTime = Balance.ClosetBindTime;
             GimmickFired?.Invoke("묶기!", boss);
         }
 
         private void TickDustKing(Monster boss)
         {
             double ratio = boss.Hp / boss.MaxHp;
-            if (!boss.Summoned && ratio <= 0.6)
+            if (!boss.Summoned && ratio <= Balance.BossSummonAt)
             {
                 boss.Summoned = true;
                 GimmickFired?.Invoke("부하 소환!", boss);
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < Balance.BossSummons; i++)
                 {
                     int spot = 3 + i;
                     // Summons do count for rewards, but they add no stage kill and queue no
@@ -767,7 +766,7 @@ namespace Landavel.Core
                     NewMonster(spot, Field.Spots[spot].X, Field.Spots[spot].Y, MonsterGrade.Normal, 0, m => m.Summon = true);
                 }
             }
-            if (!boss.Enraged && ratio <= 0.3) { boss.Enraged = true; boss.AttackInterval /= 1.3; GimmickFired?.Invoke("분노!", boss); }
+            if (!boss.Enraged && ratio <= Balance.BossEnrageAt) { boss.Enraged = true; boss.AttackInterval /= 1.3; GimmickFired?.Invoke("분노!", boss); }
         }
 
         private void TickRespawns(double dt)
@@ -790,7 +789,7 @@ namespace Landavel.Core
                 // The Contains check skips monsters removed earlier in this loop. Monsters only
                 // hit from the same row within 1.5, the same reach PickTarget uses to decide not
                 // to move.
-                if (!Monsters.Contains(m) || Math.Abs(m.Y - HeroY) > 1e-6 || Math.Abs(m.X - HeroX) > 1.5) continue;
+                if (!Monsters.Contains(m) || Math.Abs(m.Y - HeroY) > 1e-6 || Math.Abs(m.X - HeroX) > Balance.AggroRange) continue;
                 m.AttackTimer -= dt;
                 if (m.AttackTimer > 0) continue;
 
@@ -799,7 +798,7 @@ namespace Landavel.Core
                 // ChargeFactor is called once per attack and has side effects: it bumps attack
                 // counters and sets the Charged flag.
                 double dmg = HitDamage(m, ChargeFactor(m));
-                int hits = OctopusLegs(m) ? 3 : 1;
+                int hits = OctopusLegs(m) ? Balance.OctopusLegHits : 1;
                 for (int i = 0; i < hits; i++)
                 {
                     Hp -= dmg;
@@ -817,61 +816,61 @@ namespace Landavel.Core
             // The latest source's amount replaces the old one; the announcement fires only when
             // the hero wasn't already dark.
             darkAmount = amount;
-            DarkTime = 4;
+            DarkTime = Balance.DarkTime;
         }
 
         private void Mark(Monster m)
         {
             // An active mark is not refreshed or stacked.
             if (MarkTime > 0) return;
-            MarkTime = 5;
-            markDamage = HitDamage(m, 3.0);
+            MarkTime = Balance.MarkDelay;
+            markDamage = HitDamage(m, Balance.MarkMul);
             GimmickFired?.Invoke("번개 표식!", m);
         }
 
         private void ApplyHitEffect(Monster m)
         {
-            if (m.BossPattern && m.BossRegion == 3 && !m.Summoned) Darken(0.3, m);
+            if (m.BossPattern && m.BossRegion == Balance.SwampRegion && !m.Summoned) Darken(Balance.OctopusInk, m);
             if (m.Raid && !m.Summoned) Mark(m);
             switch (m.Gimmick)
             {
-                case Gimmick.Sticky: if (SlowTime <= 0) GimmickFired?.Invoke("끈적!", m); SlowTime = 3; break;
-                case Gimmick.Bite: if (BiteTime <= 0) GimmickFired?.Invoke("물렸다!", m); BiteTime = 4; break;
-                case Gimmick.Wet: if (WetTime <= 0) GimmickFired?.Invoke("축축!", m); WetTime = 5; break;
-                case Gimmick.Dark: Darken(0.25, m); break;
+                case Gimmick.Sticky: if (SlowTime <= 0) GimmickFired?.Invoke("끈적!", m); SlowTime = Balance.StickyTime; break;
+                case Gimmick.Bite: if (BiteTime <= 0) GimmickFired?.Invoke("물렸다!", m); BiteTime = Balance.BiteTime; break;
+                case Gimmick.Wet: if (WetTime <= 0) GimmickFired?.Invoke("축축!", m); WetTime = Balance.WetTime; break;
+                case Gimmick.Dark: Darken(Balance.DarkAccuracy, m); break;
                 case Gimmick.Poison:
                     if (PoisonTime <= 0) { GimmickFired?.Invoke("중독!", m); poisonTick = 1; }
-                    PoisonTime = 3;
+                    PoisonTime = Balance.PoisonTime;
                     break;
                 case Gimmick.Mark: Mark(m); break;
                 case Gimmick.Burn:
-                    burnTimer = 6;
+                    burnTimer = Balance.BurnTime;
                     // Each hit refreshes the 6-second window; five hits inside it trigger a blast
                     // of three times a normal hit.
-                    if (++BurnStacks >= 5) { BurnStacks = 0; GimmickFired?.Invoke("화상 폭발!", m); TakeBlast(HitDamage(m, 3.0)); }
+                    if (++BurnStacks >= Balance.BurnMax) { BurnStacks = 0; GimmickFired?.Invoke("화상 폭발!", m); TakeBlast(HitDamage(m, Balance.BurnBlastMul)); }
                     break;
                 case Gimmick.Pinch:
                     GimmickFired?.Invoke("집혔다!", m);
                     for (int i = 0; i < SkillCooldowns.Length; i++)
                         if (SkillCooldowns[i] > 0)
-                            SkillCooldowns[i] = Math.Max(SkillCooldowns[i], Math.Min(SkillCooldowns[i] + 1, CooldownOf(i)));
+                            SkillCooldowns[i] = Math.Max(SkillCooldowns[i], Math.Min(SkillCooldowns[i] + Balance.PinchCooldown, CooldownOf(i)));
                     break;
                 case Gimmick.Scorch:
                     GimmickFired?.Invoke("그을림!", m);
                     // 현재 체력의 5%. 1 아래로는 내리지 않는다
-                    Hp = Math.Max(Math.Min(Hp, 1), Hp - Hp * 0.05);
+                    Hp = Math.Max(Math.Min(Hp, 1), Hp - Hp * Balance.ScorchHp);
                     break;
                 case Gimmick.Lull:
                     GimmickFired?.Invoke("솔솔!", m);
                     attackTimer = 0; // 다음 주 공격까지 시간이 벌어진다
                     break;
-                case Gimmick.Gust: if (BindTime <= 0) GimmickFired?.Invoke("돌풍!", m); BindTime = Math.Max(BindTime, 0.6); break;
-                case Gimmick.Steam: if (SlowTime <= 0) GimmickFired?.Invoke("증기!", m); SlowTime = Math.Max(SlowTime, 3); break;
+                case Gimmick.Gust: if (BindTime <= 0) GimmickFired?.Invoke("돌풍!", m); BindTime = Math.Max(BindTime, Balance.GustBind); break;
+                case Gimmick.Steam: if (SlowTime <= 0) GimmickFired?.Invoke("증기!", m); SlowTime = Math.Max(SlowTime, Balance.SteamTime); break;
                 case Gimmick.Drain:
                     if (Mp > 0) GimmickFired?.Invoke("기운 흡수!", m);
-                    Mp = Math.Max(0, Mp - Player.MaxMp * 0.1); // 최대 마나의 10%를 빼앗는다
+                    Mp = Math.Max(0, Mp - Player.MaxMp * Balance.DrainMp); // 최대 마나의 10%를 빼앗는다
                     break;
-                case Gimmick.Discharge: if (Mp > 0) GimmickFired?.Invoke("방전!", m); Mp = Math.Max(0, Mp - 30); break;
+                case Gimmick.Discharge: if (Mp > 0) GimmickFired?.Invoke("방전!", m); Mp = Math.Max(0, Mp - Balance.DischargeMp); break;
             }
         }
 
@@ -879,22 +878,22 @@ namespace Landavel.Core
         {
             // Raid is checked first so its region 100 never reaches the regional branches.
             if (m.Raid) return 1.0;
-            if (m.Gimmick == Gimmick.Charge && !m.Charged) { m.Charged = true; GimmickFired?.Invoke("돌진!", m); return 2.0; }
-            if (m.BossPattern && m.BossRegion == 4)
+            if (m.Gimmick == Gimmick.Charge && !m.Charged) { m.Charged = true; GimmickFired?.Invoke("돌진!", m); return Balance.ChargeMul; }
+            if (m.BossPattern && m.BossRegion == Balance.StormRegion)
             {
                 // 평소 1.3배, 방어 모드 1배, 과열 2배
-                if (m.Enraged) return 2.0;
-                return m.Summoned ? 1.0 : 1.3;
+                if (m.Enraged) return Balance.RobotHeatMul;
+                return m.Summoned ? 1.0 : Balance.RobotSpinMul;
             }
             if (OctopusLegs(m))
-                return 0.6;
-            if (m.BossPattern && m.BossRegion == 3) return 1.0;
+                return Balance.OctopusLegMul;
+            if (m.BossPattern && m.BossRegion == Balance.SwampRegion) return 1.0;
             // The step grows 0 to 10 per attack, so the factor goes from 1.0 to 2.0, doubled when
             // enraged. Example: the 4th attack has step 3, giving 1.3.
-            if (m.BossPattern && m.BossRegion == 2) { int step = Math.Min(10, m.Attacks++); return (1 + step * 0.1) * (m.Enraged ? 2.0 : 1.0); }
-            if (m.BossPattern && m.BossRegion == 1) return m.Hp / m.MaxHp > 0.6 ? 1.5 : 1.0;
+            if (m.BossPattern && m.BossRegion == 2) { int step = Math.Min(Balance.DragonBreathMax, m.Attacks++); return (1 + step * Balance.DragonBreathStack) * (m.Enraged ? Balance.DragonBreathMul : 1.0); }
+            if (m.BossPattern && m.BossRegion == 1) return m.Hp / m.MaxHp > Balance.ClosetBindAt ? Balance.ClosetThrowMul : 1.0;
             // Until the summons appear, every third attack charges at double strength.
-            if (m.BossPattern && m.BossRegion == 0 && !m.Summoned && ++m.Attacks % 3 == 0) { GimmickFired?.Invoke("돌진!", m); return 2.0; }
+            if (m.BossPattern && m.BossRegion == 0 && !m.Summoned && ++m.Attacks % Balance.BossChargeEvery == 0) { GimmickFired?.Invoke("돌진!", m); return Balance.BossChargeMul; }
             return 1.0;
         }
 
@@ -905,7 +904,7 @@ namespace Landavel.Core
                 if (SkillCooldowns[i] > 0)
                 {
                     // 2초 늦추되 원래 대기보다 4초 넘게는 늘리지 않는다
-                    SkillCooldowns[i] = Math.Min(SkillCooldowns[i] + 2, CooldownOf(i) + 2 * 2);
+                    SkillCooldowns[i] = Math.Min(SkillCooldowns[i] + Balance.SporeDelay, CooldownOf(i) + Balance.SporeMaxDelay);
                     any = true;
                 }
             if (any) GimmickFired?.Invoke("포자!", m);
@@ -920,15 +919,15 @@ namespace Landavel.Core
                 if (!Monsters.Exists(m => m.Spot == i)) empty.Add(i);
             empty.Sort((a, b) => parent.DistanceTo(Field.Spots[a].X, Field.Spots[a].Y).CompareTo(parent.DistanceTo(Field.Spots[b].X, Field.Spots[b].Y)));
             // 새끼의 보상은 30%로만 준다
-            double reward = parent.RewardMul * Balance.GradeOf(parent.Grade).RewardMul * 0.3;
-            for (int i = 0; i < 2 && i < empty.Count; i++)
+            double reward = parent.RewardMul * Balance.GradeOf(parent.Grade).RewardMul * Balance.SplitRewardRatio;
+            for (int i = 0; i < Balance.SplitCount && i < empty.Count; i++)
             {
                 int spot = empty[i];
                 NewMonster(spot, Field.Spots[spot].X, Field.Spots[spot].Y, MonsterGrade.Normal, parent.Kind, m =>
                 {
                     // This is set in setup, so it overrides the role health computed in
                     // NewMonster.
-                    m.Hp = m.MaxHp = parent.MaxHp * 0.3;
+                    m.Hp = m.MaxHp = parent.MaxHp * Balance.SplitHpRatio;
                     m.Gimmick = Gimmick.None;
                     m.Evasion = 0;
                     m.DefenseRatio = -1;
@@ -944,7 +943,7 @@ namespace Landavel.Core
             Hp = 0;
             PoisonTime = MarkTime = 0; BurnStacks = 0;
             // The hero revives after 1.5 seconds; the revive happens in Tick.
-            deadTimer = 1.5;
+            deadTimer = Balance.DeadDelay;
             attackTimer = 0;
             if (InRaid)
             {
@@ -972,7 +971,7 @@ namespace Landavel.Core
         {
             InChallenge = false;
             // Auto-challenge waits 60 seconds before trying again.
-            ChallengeRetry = 60;
+            ChallengeRetry = Balance.ChallengeRetryDelay;
             RebuildField();
             ChallengeFailed?.Invoke(timeout);
         }
@@ -1013,7 +1012,7 @@ namespace Landavel.Core
             var grade = Balance.GradeOf(m.Grade);
             double k = Balance.DefenseConstant(FightStage);
             double defenseRatio = m.DefenseRatio >= 0 ? m.DefenseRatio : grade.DefenseRatio;
-            return Combat.Roll(Player.Attack * (Bursting ? 1.5 : 1), skillMultiplier, Player.Total,
+            return Combat.Roll(Player.Attack * (Bursting ? Balance.BurstDamageMul : 1), skillMultiplier, Player.Total,
                 grade.IsBoss, k, k * defenseRatio, m.Evasion, rng,
                 DarkTime > 0 ? 1 - darkAmount : 1);
         }
@@ -1024,7 +1023,7 @@ namespace Landavel.Core
         private double ThroughShield(Monster m, double dmg, bool skill)
         {
             if (m.Shield <= 0) return dmg;
-            double mul = skill ? 2 : 1; // 스킬은 보호막을 두 배로 깎는다
+            double mul = skill ? Balance.ShieldSkillMul : 1; // 스킬은 보호막을 두 배로 깎는다
             double raw = dmg * mul;
             // Skill damage counts double against the shield, and any overflow is converted back to
             // plain damage. Example: a skill of 100 against a shield of 150 deals raw 200, leaving
@@ -1032,7 +1031,7 @@ namespace Landavel.Core
             if (raw < m.Shield) { m.Shield -= raw; return 0; }
             double left = (raw - m.Shield) / mul;
             m.Shield = 0;
-            if (m.BossPattern && m.BossRegion == 2) { m.StunTime = 3; GimmickFired?.Invoke("기절!", m); }
+            if (m.BossPattern && m.BossRegion == 2) { m.StunTime = Balance.DragonStunTime; GimmickFired?.Invoke("기절!", m); }
             return left;
         }
 
@@ -1042,17 +1041,17 @@ namespace Landavel.Core
             // Hp, so a dungeon ends only on its timer.
             if (m.Dummy) { DungeonDamage += dmg; return; }
             // 반격 자세 중에는 받는 피해의 70%를 감면한다
-            if (m.GuardTime > 0) dmg *= 1 - 0.7;
+            if (m.GuardTime > 0) dmg *= 1 - Balance.GuardReduce;
             dmg = ThroughShield(m, dmg, skill);
             if (m.Gimmick == Gimmick.Thorn && dmg > 0)
-                pendingReflect += Math.Min(dmg * 0.03, Player.MaxHp * 0.05);
+                pendingReflect += Math.Min(dmg * Balance.ThornRatio, Player.MaxHp * Balance.ThornCap);
             m.Hp -= dmg;
             if (m.Alive) return;
             // 부활은 같은 칸에서 다시 선다
             if (m.Gimmick == Gimmick.Revive && !m.Revived)
             {
                 m.Revived = true;
-                m.Hp = m.MaxHp * 0.3;
+                m.Hp = m.MaxHp * Balance.ReviveHp;
                 GimmickFired?.Invoke("부활!", m);
                 return;
             }
@@ -1065,7 +1064,7 @@ namespace Landavel.Core
             if (InTower)
             {
                 MonsterRemoved?.Invoke(m, 0);
-                if (m == Primary) { Primary = null; retargetTimer = 0.1; }
+                if (m == Primary) { Primary = null; retargetTimer = Balance.RetargetDelay; }
                 if (m.Gimmick == Gimmick.Split) SplitMonster(m);
                 if (m.Gimmick == Gimmick.Spore) DelaySkills(m);
                 // Split children are spawned above before this count, so a splitting monster holds
@@ -1080,12 +1079,12 @@ namespace Landavel.Core
             double exp = Balance.MonsterExp(Player.Stage) * Balance.GradeOf(m.Grade).RewardMul * m.RewardMul * Player.BuffRewardMul;
             MonsterRemoved?.Invoke(m, gold);
             Player.Gold += gold;
-            Player.Points += 1.0 * Balance.GradeOf(m.Grade).RewardMul * m.RewardMul;
-            Player.Stones += 0.2 * Balance.GradeOf(m.Grade).RewardMul * m.RewardMul;
+            Player.Points += Balance.PointsPerKill * Balance.GradeOf(m.Grade).RewardMul * m.RewardMul;
+            Player.Stones += Balance.StonesPerKill * Balance.GradeOf(m.Grade).RewardMul * m.RewardMul;
             if (!m.IsChallenger && !InRaid) Player.CountMission(Mission.Kill, 1);
             // 폭주 중이 아니면 처치마다 게이지를 채우고, 가득 차면 10초 폭주한다
-            if (!Bursting) { if (++BurstGauge >= 60) { BurstGauge = 0; BurstTime = 10; BurstStarted?.Invoke(); } }
-            if (m.Grade == MonsterGrade.Elite && Player.GearUnlocked && rng.NextDouble() < 0.1)
+            if (!Bursting) { if (++BurstGauge >= Balance.BurstKills) { BurstGauge = 0; BurstTime = Balance.BurstSeconds; BurstStarted?.Invoke(); } }
+            if (m.Grade == MonsterGrade.Elite && Player.GearUnlocked && rng.NextDouble() < Balance.GearDropChance)
             {
                 var drop = Player.RollGear(rng);
                 GearDropped?.Invoke(drop);
@@ -1101,7 +1100,7 @@ namespace Landavel.Core
             }
             // Primary is cleared before any split, so the next target is chosen from the refreshed
             // field.
-            if (m == Primary) { Primary = null; retargetTimer = 0.1; }
+            if (m == Primary) { Primary = null; retargetTimer = Balance.RetargetDelay; }
             if (m.Gimmick == Gimmick.Split) SplitMonster(m);
             if (m.Gimmick == Gimmick.Spore) DelaySkills(m);
 
@@ -1125,8 +1124,8 @@ namespace Landavel.Core
             if (m.Summon || m.Small) return;
             killsSinceElite++;
             // StageKills is capped at 20. Each counted kill queues one respawn 3.5 seconds later.
-            Player.StageKills = Math.Min(20, Player.StageKills + 1);
-            respawns.Add(3.5);
+            Player.StageKills = Math.Min(Balance.KillsPerStage, Player.StageKills + 1);
+            respawns.Add(Balance.RespawnDelay);
         }
     }
 }

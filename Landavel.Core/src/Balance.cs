@@ -166,10 +166,6 @@ namespace Landavel.Core
         public const double DragonStunTime = 3;
         public const double DragonBreathAt = 0.3;
         public const double DragonBreathMul = 2;
-        /// <summary>
-        /// RoleOf tests theme 3 with a literal, so changing this value does not move the swamp role
-        /// order.
-        /// </summary>
         public const int SwampRegion = 3;
         public const double SwampEvasion = 60;
         public const double DarkAccuracy = 0.25;
@@ -467,8 +463,8 @@ namespace Landavel.Core
             if (theme == 1 && kind >= 2) return Roles[5 - kind];
             // Theme 2 swaps kinds 1 and 2 only.
             if (theme == 2 && (kind == 1 || kind == 2)) return Roles[3 - kind];
-            if (theme == 3) return Roles[SwampRoles[kind]];
-            if (theme == 4 && kind >= 2) return Roles[5 - kind];
+            if (theme == SwampRegion) return Roles[SwampRoles[kind]];
+            if (theme == StormRegion && kind >= 2) return Roles[5 - kind];
             return Roles[kind];
         }
 

@@ -67,7 +67,7 @@ namespace Landavel.Core
             // AttackSpeed 0.5 gives speed 1.5 and an interval of 0.333 s; AttackSpeed 2 gives
             // 0.167 s, which is raised to 0.2 s.
             double speed = Math.Max(0.1, 1.0 + NonNegative(b.AttackSpeed) - NonNegative(slow));
-            return Math.Max(MinAttackInterval, 0.5 / speed);
+            return Math.Max(MinAttackInterval, Balance.AttackInterval / speed);
         }
 
         /// <summary>방어 계수. 방어 관통은 방어력 참조량만 낮춥니다.</summary>

@@ -11,7 +11,7 @@ namespace Landavel.Core
         public double Hp, MaxHp;
         public double AttackTimer;
         public double AtkMul = 1.0, RewardMul = 1.0;
-        public double AttackInterval = 1.5;
+        public double AttackInterval = Balance.MonsterAttackInterval;
         public Gimmick Gimmick;
         public bool Small;
         public bool Summon;

@@ -49,7 +49,7 @@ namespace Landavel.Core
                                  def * Balance.GradeOf(MonsterGrade.Normal).DefenseRatio,
                                  Combat.Penetration(t))) *
                          Combat.ExpectedCritFactor(t);
-            double hp = Balance.MonsterHp(p.Stage) * 1.125;
+            double hp = Balance.MonsterHp(p.Stage) * Balance.AverageRoleHp;
             double hits = System.Math.Ceiling(hp / hit);
             double interval = Combat.AttackInterval(t, 0);
             // The floor caps output: 43200 s * 0.6 / 0.5833... gives at most 44434 kills.
@@ -69,8 +69,8 @@ namespace Landavel.Core
                 kills * Balance.MonsterGold(p.Stage),
                 kills * Balance.MonsterExp(p.Stage),
                 kills,
-                kills * 0.2,
-                p.GearUnlocked ? System.Math.Floor(kills / 20 * 0.1) : 0);
+                kills * Balance.StonesPerKill,
+                p.GearUnlocked ? System.Math.Floor(kills / Balance.KillsPerElite * Balance.GearDropChance) : 0);
         }
 
         /// <summary>Pays the reward and resolves level-ups; returns levels gained.</summary>
@@ -86,7 +86,7 @@ namespace Landavel.Core
             p.Points += r.Points;
             p.Stones += r.Stones;
             // Stage progress stays capped at 20 kills however long the player was away.
-            p.StageKills = (int)System.Math.Min(20, p.StageKills + r.Kills);
+            p.StageKills = (int)System.Math.Min(Balance.KillsPerStage, p.StageKills + r.Kills);
             int levels = p.AddExp(r.Exp);
             // Runs last, after this reward's points were added.
             if (p.AutoPoints) p.SpendPointsEvenly();

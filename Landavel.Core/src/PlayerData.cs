@@ -89,12 +89,12 @@ namespace Landavel.Core
         public double Stones;
 
         // Weapons
-        public int Tickets = 10;      // free summons; more come from progress
+        public int Tickets = Balance.StartTickets;      // free summons; more come from progress
         public int SummonCount;
         public int EquippedWeapon = -1;   // tier, -1 = none
         public int WeaponLevel;
-        public bool[] WeaponOwned = new bool[32];
-        public int[] WeaponCounts = new int[32];
+        public bool[] WeaponOwned = new bool[Balance.WeaponTiers];
+        public int[] WeaponCounts = new int[Balance.WeaponTiers];
 
         // --- notices ---
 
@@ -140,7 +140,7 @@ namespace Landavel.Core
             {
                 var locked = 0;
                 foreach (var l in AbilityLocks) if (l) locked++;
-                return 10 * (1 + locked);
+                return Balance.AbilityRollCost * (1 + locked);
             }
         }
 
@@ -171,7 +171,7 @@ namespace Landavel.Core
             // The guard is decided once, before any line rolls. At most one line is lifted: the
             // first rollable line below the top grade, and only if no earlier line already rolled
             // higher on its own. A line already at the top grade is never forced.
-            var guard = AbilityFails >= 10;
+            var guard = AbilityFails >= Balance.PotentialPity;
             for (var i = 0; i < AbilityGrades.Length; i++)
             {
                 if (!AbilityRolls(i)) continue;      // locked lines roll nothing
@@ -283,18 +283,18 @@ namespace Landavel.Core
         /// <summary>
         /// Three uses per buff per day. RollDay clears BuffUsed.
         /// </summary>
-        public int BuffLeft(Buff b) => 3 - BuffUsed[(int)b];
+        public int BuffLeft(Buff b) => Balance.BuffDailyUses - BuffUsed[(int)b];
 
         public bool CanUseBuff(Buff b) =>
-            BuffLeft(b) > 0 && BuffTime[(int)b] < 7200.0;
+            BuffLeft(b) > 0 && BuffTime[(int)b] < Balance.BuffCapSeconds;
 
         public bool UseBuff(Buff b)
         {
             if (!CanUseBuff(b)) return false;
             var i = (int)b;
             BuffUsed[i]++;
-            BuffTime[i] = Math.Min(7200.0,
-                BuffTime[i] + 1800.0);
+            BuffTime[i] = Math.Min(Balance.BuffCapSeconds,
+                BuffTime[i] + Balance.BuffSeconds);
             return true;
         }
 
@@ -305,16 +305,16 @@ namespace Landavel.Core
         }
 
         /// <summary>Buff multipliers, so Combat stays free of save data.</summary>
-        public double BuffAttackMul => BuffOn(Buff.Power) ? 2 : 1;
+        public double BuffAttackMul => BuffOn(Buff.Power) ? Balance.BuffAttackMul : 1;
         /// <summary>
         /// Swift affects two things: this multiplier and +0.5 attack speed in AddBuffBonus.
         /// </summary>
-        public double BuffMoveMul => BuffOn(Buff.Swift) ? 0.5 : 1;
-        public double BuffRewardMul => BuffOn(Buff.Bounty) ? 2 : 1;
+        public double BuffMoveMul => BuffOn(Buff.Swift) ? Balance.BuffMoveMul : 1;
+        public double BuffRewardMul => BuffOn(Buff.Bounty) ? Balance.BuffRewardMul : 1;
 
         private void AddBuffBonus(StatBonus t)
         {
-            if (BuffOn(Buff.Swift)) t.AttackSpeed += 0.5;
+            if (BuffOn(Buff.Swift)) t.AttackSpeed += Balance.BuffAttackSpeed;
         }
 
         // --- companions ---
@@ -329,7 +329,7 @@ namespace Landavel.Core
         public int LastCompanionTickets { get; private set; }
 
         public bool CompanionsUnlocked =>
-            BestStage >= 31;
+            BestStage >= Balance.CompanionUnlockStage;
 
         public int CompanionSummonLevel => Balance.CompanionSummonLevel(CompanionSummons);
 
@@ -355,7 +355,7 @@ namespace Landavel.Core
                 var d = Balance.Companions[i];
                 var value = Balance.CompanionEffect(i, CompanionLevels[i]);
                 // A companion that is neither main nor sub keeps 20% of its stat.
-                if (i != MainCompanion && !CompanionSubs[i]) value *= 0.2;
+                if (i != MainCompanion && !CompanionSubs[i]) value *= Balance.CompanionOwnedRatio;
                 switch (d.Stat)
                 {
                     case CompanionStat.Normal: b.NormalPct += value; break;
@@ -388,7 +388,7 @@ namespace Landavel.Core
                 CompanionSummons++;
                 // Every 50th draw is the current level's top companion;
                 // otherwise the level's rate table decides.
-                var id = CompanionSummons % 50 == 0
+                var id = CompanionSummons % Balance.PityEvery == 0
                     ? Balance.CompanionMaxId(level) : Balance.RollCompanion(level, rng.NextDouble());
                 if (HasCompanion(id)) CompanionCopies[id]++;
                 else CompanionLevels[id] = 1;
@@ -404,7 +404,7 @@ namespace Landavel.Core
         /// level.
         /// </summary>
         public bool CanLevelCompanion(int id) =>
-            HasCompanion(id) && CompanionLevels[id] < 12 &&
+            HasCompanion(id) && CompanionLevels[id] < Balance.CompanionMaxLevel &&
             CompanionCopies[id] >= Balance.CompanionCopiesNeed(CompanionLevels[id]);
 
         public bool LevelCompanion(int id)
@@ -457,9 +457,9 @@ namespace Landavel.Core
             LastCompanionTickets = 0;
             // stage + 1 is the newly unlocked stage. Reaching 31 pays a flat 20, and later stages
             // pay half of ClearTickets rounded down (7 gives 3).
-            if (stage + 1 < 31) return;
-            LastCompanionTickets = stage + 1 == 31
-                ? 20 : Balance.ClearTickets(stage) / 2;
+            if (stage + 1 < Balance.CompanionUnlockStage) return;
+            LastCompanionTickets = stage + 1 == Balance.CompanionUnlockStage
+                ? Balance.CompanionStartTickets : Balance.ClearTickets(stage) / 2;
             CompanionTickets += LastCompanionTickets;
         }
 
@@ -496,7 +496,7 @@ namespace Landavel.Core
         /// <summary>
         /// Three entries per dungeon per day.
         /// </summary>
-        public int DungeonLeft(int kind) => 3 - DungeonUsed[kind];
+        public int DungeonLeft(int kind) => Balance.DungeonEntries - DungeonUsed[kind];
 
         public bool CanEnterDungeon(int kind) => DungeonUnlocked(kind) && DungeonLeft(kind) > 0;
 
@@ -537,9 +537,9 @@ namespace Landavel.Core
 
         // --- raid ---
 
-        public bool RaidUnlocked => BestStage >= 91;
+        public bool RaidUnlocked => BestStage >= Balance.RaidUnlockStage;
 
-        public int RaidLeft => 2 - RaidUsed;
+        public int RaidLeft => Balance.RaidEntries - RaidUsed;
 
         public bool CanEnterRaid => RaidUnlocked && RaidLeft > 0;
 
@@ -554,7 +554,7 @@ namespace Landavel.Core
             // Defeat: the dealt share is clamped to 0..1 and halved. Example: dealt 0.6 gives 0.3,
             // so RaidScrolls 10 pays 3.
             var mul = won ? 1.0 : Math.Max(0.0, Math.Min(1.0, dealt))
-                * 0.5;
+                * Balance.RaidLossShare;
             // Scrolls round up and the rest round down. Any nonzero share pays at least one
             // scroll, while tickets and cubes can round to zero.
             var scrolls = (int)Math.Ceiling(Balance.RaidScrolls(level) * mul);
@@ -576,7 +576,7 @@ namespace Landavel.Core
 
         // --- battle tower (floors open from stage 121) ---
 
-        public bool TowerUnlocked => BestStage >= 121;
+        public bool TowerUnlocked => BestStage >= Balance.TowerUnlockStage;
 
         /// <summary>Any floor is open to play; only a new best floor pays,
         /// and every tenth such floor adds cubes.</summary>
@@ -587,9 +587,9 @@ namespace Landavel.Core
             TowerWeekBest = Math.Max(TowerWeekBest, floor);
             if (floor <= TowerBest) return;     // rerun pays nothing: no farming
             TowerBest = floor;
-            Medals += 3;
+            Medals += Balance.TowerMedals;
             // Floors 10, 20, 30 and so on add cubes, only on their first clear.
-            if (floor % 10 == 0) Cubes += 2;
+            if (floor % Balance.TowerCubeEvery == 0) Cubes += Balance.TowerCubes;
         }
 
         // --- dungeon shop ---
@@ -726,21 +726,21 @@ namespace Landavel.Core
                 if (total == null) total = new StatBonus();
                 // Point effects, for example: 50 attack points add 50 * 0.02 = 1.0, doubling
                 // attack together with the (1 + AttackPct) factor.
-                total.AttackPct = Bonus.AttackPct + PointAttack * 0.02 + WeaponPct;
+                total.AttackPct = Bonus.AttackPct + PointAttack * Balance.PointAttackPct + WeaponPct;
                 total.HpPct = Bonus.HpPct;
                 total.DamagePct = Bonus.DamagePct;
                 total.BossPct = Bonus.BossPct;
                 total.NormalPct = Bonus.NormalPct;
                 total.FinalPct = Bonus.FinalPct;
-                total.CritRate = Bonus.CritRate + PointCritRate * 0.002;
-                total.CritDamage = Bonus.CritDamage + PointCritDamage * 0.004;
-                total.Penetration = Bonus.Penetration + PointPenetration * 0.002;
-                total.SkillPct = Bonus.SkillPct + PointSkill * 0.01;
-                total.AttackSpeed = Bonus.AttackSpeed + PointSpeed * 0.002;
+                total.CritRate = Bonus.CritRate + PointCritRate * Balance.PointCritRate;
+                total.CritDamage = Bonus.CritDamage + PointCritDamage * Balance.PointCritDamage;
+                total.Penetration = Bonus.Penetration + PointPenetration * Balance.PointPenetration;
+                total.SkillPct = Bonus.SkillPct + PointSkill * Balance.PointSkill;
+                total.AttackSpeed = Bonus.AttackSpeed + PointSpeed * Balance.PointAttackSpeed;
                 // Accuracy is a flat 2 per point, not a fraction like the other point stats.
-                total.Accuracy = Bonus.Accuracy + PointAccuracy * 2.0;
-                total.HpRegen = Bonus.HpRegen + PointRegen * 0.0002;
-                total.CooldownReduction = Bonus.CooldownReduction + PointCooldown * 0.001;
+                total.Accuracy = Bonus.Accuracy + PointAccuracy * Balance.PointAccuracy;
+                total.HpRegen = Bonus.HpRegen + PointRegen * Balance.PointRegen;
+                total.CooldownReduction = Bonus.CooldownReduction + PointCooldown * Balance.PointCooldown;
                 // Extra sources are added after the base fields are reset above, so repeated reads
                 // never accumulate.
                 AddCompanionBonus(total);
@@ -855,22 +855,22 @@ namespace Landavel.Core
 
         /// <summary>Effective attack.</summary>
         public double Attack =>
-            (12.0
-                + (Level - 1) * 3.0
-                + AttackTrain * 2.0
+            (Balance.BaseAttack
+                + (Level - 1) * Balance.AttackPerLevel
+                + AttackTrain * Balance.AttackPerTrain
                 + GearAttackTotal)
             * (1 + Total.AttackPct) * BuffAttackMul;
-        public double Defense => 2.0
-            + (Level - 1) * 1.2
-            + DefenseTrain * 1.0;
-        public double MaxHp => (150.0
-            + (Level - 1) * 25.0 + GearHpTotal) * (1 + Total.HpPct);
-        public double MaxMp => 60.0
-            + (Level - 1) * 4.0 + PointMaxMp * 4.0;
+        public double Defense => Balance.BaseDefense
+            + (Level - 1) * Balance.DefensePerLevel
+            + DefenseTrain * Balance.DefensePerTrain;
+        public double MaxHp => (Balance.BaseHp
+            + (Level - 1) * Balance.HpPerLevel + GearHpTotal) * (1 + Total.HpPct);
+        public double MaxMp => Balance.BaseMp
+            + (Level - 1) * Balance.MpPerLevel + PointMaxMp * Balance.PointMaxMp;
         /// <summary>
         /// Example: MaxMp 100 gives 3 + 40 * 0.003 = 3.12.
         /// </summary>
-        public double MpRegen => 3.0 + (MaxMp - 60.0) * 0.003;
+        public double MpRegen => Balance.MpRegenPerSecond + (MaxMp - Balance.BaseMp) * Balance.MpRegenOfExtra;
 
         /// <summary>Overall power score from offense, defense, HP, MP and
         /// accuracy.</summary>
@@ -882,7 +882,7 @@ namespace Landavel.Core
             * 10 + Defense * 5 + MaxHp * (1 + Total.HpRegen * 10)
             + MaxMp + Total.Accuracy * 5;
 
-        public bool StageReady => StageKills >= 20;
+        public bool StageReady => StageKills >= Balance.KillsPerStage;
 
         public double ExpToNext => Balance.ExpToNext(Level);
         public double ExpRatio => Math.Min(1, Exp / ExpToNext);
@@ -930,7 +930,7 @@ namespace Landavel.Core
         }
 
         /// <summary>Gear opens from stage 21.</summary>
-        public bool GearUnlocked => BestStage >= 21;
+        public bool GearUnlocked => BestStage >= Balance.GearUnlockStage;
 
         public bool HasGear(int slot) => GearLevels[slot] > 0;
 
@@ -968,11 +968,11 @@ namespace Landavel.Core
             return new GearDrop(slot, grade, Stage, better);
         }
 
-        public bool CanStar(int slot) => HasGear(slot) && GearStars[slot] < 30 &&
+        public bool CanStar(int slot) => HasGear(slot) && GearStars[slot] < Balance.GearMaxStar &&
             Scrolls >= Balance.GearStarCost(GearStars[slot]);
 
         public double StarChance(int slot) =>
-            GearFails[slot] >= 5
+            GearFails[slot] >= Balance.GearStarPity
                 ? 1.0 : Balance.GearStarChance(GearStars[slot]);
 
         public bool Star(int slot, System.Random rng)
@@ -1002,19 +1002,19 @@ namespace Landavel.Core
         /// <summary>
         /// Names is indexed by tier - 1. Tier 0 has a fixed name.
         /// </summary>
-        public string JobName => JobTier == 0 ? "세탁 기사" : Job.Names[JobTier - 1];
+        public string JobName => JobTier == 0 ? Balance.StartJobName : Job.Names[JobTier - 1];
 
-        public string HeroArt => JobTier == 0 ? "warrior"
-            : JobTier < 3 ? Job.Art : Job.Art + "3";
+        public string HeroArt => JobTier == 0 ? Balance.StartJobArt
+            : JobTier < Balance.JobMaxTier ? Job.Art : Job.Art + "3";
 
         /// <summary>
         /// Tier 3 still returns 391, but CanPromote is already false there.
         /// </summary>
-        public int NextJobStage => JobTier == 0 ? 61
-            : JobTier == 1 ? 121 : 391;
+        public int NextJobStage => JobTier == 0 ? Balance.JobFirstStage
+            : JobTier == 1 ? Balance.JobSecondStage : Balance.JobThirdStage;
 
         public bool CanPromote =>
-            JobTier < 3 && BestStage >= NextJobStage;
+            JobTier < Balance.JobMaxTier && BestStage >= NextJobStage;
 
         private static bool ValidJob(int path) =>
             path >= 0 && path < Balance.Jobs.Length;
@@ -1059,7 +1059,7 @@ namespace Landavel.Core
 
         // --- potential (class effects, unlocked at stage 91) ---
 
-        public bool PotentialUnlocked => BestStage >= 91;
+        public bool PotentialUnlocked => BestStage >= Balance.PotentialUnlockStage;
 
         public bool HasPending(int slot) => PotPendGrades[slot] > 0;
 
@@ -1074,7 +1074,7 @@ namespace Landavel.Core
             var grade = Balance.RollPotentialGrade(rng.NextDouble());
             // At the top grade nothing is forced and the fail count resets.
             var capped = PotGrades[slot] >= Balance.PotentialGrades.Length;
-            if (!capped && PotFails[slot] >= 10)
+            if (!capped && PotFails[slot] >= Balance.PotentialPity)
                 grade = Math.Max(grade, PotGrades[slot] + 1);
             // Counts consecutive non-upgrades per slot. After ten, the next roll upgrades.
             PotFails[slot] = capped || grade > PotGrades[slot] ? 0 : PotFails[slot] + 1;
@@ -1173,7 +1173,7 @@ namespace Landavel.Core
         // ---------------------------------------------------------------- weapons
 
         /// <summary>Weapon summons open from stage 6.</summary>
-        public bool WeaponsUnlocked => BestStage >= 6;
+        public bool WeaponsUnlocked => BestStage >= Balance.WeaponsUnlockStage;
 
         /// <summary>Summon level derived from the total draw count.</summary>
         public int SummonLevel => Balance.SummonLevel(SummonCount);
@@ -1186,8 +1186,8 @@ namespace Landavel.Core
                 var pct = 0d;
                 // All 32 tiers share one WeaponLevel. Example: with effect 0.5 the equipped weapon
                 // gives 0.05 + 0.5 = 0.55.
-                for (var i = 0; i < 32; i++)
-                    if (WeaponOwned[i]) pct += Balance.WeaponEffect(i, WeaponLevel) * 0.1;
+                for (var i = 0; i < Balance.WeaponTiers; i++)
+                    if (WeaponOwned[i]) pct += Balance.WeaponEffect(i, WeaponLevel) * Balance.WeaponOwnedRatio;
                 if (EquippedWeapon >= 0) pct += Balance.WeaponEffect(EquippedWeapon, WeaponLevel);
                 return pct;
             }
@@ -1208,7 +1208,7 @@ namespace Landavel.Core
                 SummonCount++;
                 // Every 50th draw is the level's top tier; otherwise the
                 // level-affected odds pick the tier.
-                var tier = SummonCount % 50 == 0
+                var tier = SummonCount % Balance.PityEvery == 0
                     ? Balance.SummonMaxTier(level) : Balance.RollTier(level, rng.NextDouble());
                 WeaponOwned[tier] = true;
                 WeaponCounts[tier]++;
@@ -1223,11 +1223,11 @@ namespace Landavel.Core
             var made = 0;
             // The top tier (31) never merges. Ascending order cascades: 25 of tier 0 become 5 of
             // tier 1, then 1 of tier 2.
-            for (var tier = 0; tier < 31; tier++)
+            for (var tier = 0; tier < Balance.WeaponTiers - 1; tier++)
             {
-                var n = WeaponCounts[tier] / 5;
+                var n = WeaponCounts[tier] / Balance.MergeCount;
                 if (n == 0) continue;
-                WeaponCounts[tier] -= n * 5;
+                WeaponCounts[tier] -= n * Balance.MergeCount;
                 WeaponCounts[tier + 1] += n;
                 WeaponOwned[tier + 1] = true;
                 made += n;
@@ -1237,7 +1237,7 @@ namespace Landavel.Core
 
         public bool Equip(int tier)
         {
-            if (tier < 0 || tier >= 32 || !WeaponOwned[tier]) return false;
+            if (tier < 0 || tier >= Balance.WeaponTiers || !WeaponOwned[tier]) return false;
             EquippedWeapon = tier;
             return true;
         }
@@ -1246,7 +1246,7 @@ namespace Landavel.Core
         public void EquipBest()
         {
             // Does nothing when no weapon is owned.
-            for (var t = 31; t >= 0; t--)
+            for (var t = Balance.WeaponTiers - 1; t >= 0; t--)
                 if (WeaponOwned[t]) { EquippedWeapon = t; return; }
         }
 
