@@ -41,11 +41,11 @@ namespace Landavel.Game
         /// <summary>
         /// Indexed by chapter, monster kind and hop frame.
         /// </summary>
-        private readonly Sprite[,,] monsterFrames = new Sprite[8, 4, 2];
-        private readonly Sprite[,] platformArt = new Sprite[8, 3];
+        private readonly Sprite[,,] monsterFrames = new Sprite[ArtChapters, 4, 2];
+        private readonly Sprite[,] platformArt = new Sprite[ArtChapters, 3];
         private Font damageFont;
-        private readonly Sprite[] backgrounds = new Sprite[8];
-        private readonly Sprite[] groundSprites = new Sprite[8];
+        private readonly Sprite[] backgrounds = new Sprite[ArtChapters];
+        private readonly Sprite[] groundSprites = new Sprite[ArtChapters];
         private readonly List<SpriteRenderer> platformRenderers = new List<SpriteRenderer>();
         private SpriteRenderer bgA, bgB, bgC;
         private float damageFontScale = 0.72f;
@@ -134,7 +134,7 @@ namespace Landavel.Game
             {
                 slots.Add(NewSlot(new Vector2((float)x, (float)y)));
             }
-            challengeSlot = NewSlot(new Vector2(1.9f, -1.05f));
+            challengeSlot = NewSlot(new Vector2((float)Field.ChallengeX, (float)Field.FloorY));
 
             hero = NewSprite("Hero", 3);
             companion = NewSprite("Companion", 2);
@@ -985,7 +985,7 @@ namespace Landavel.Game
             public MonsterGrade LastGrade;
             public bool Queen;
             public float HitLife = 0.1f;
-            public float Height = 1.15f;
+            public float Height = MonsterHeight;
             public Color Tint = Color.white;
         }
 

@@ -46,7 +46,7 @@ namespace Landavel.Game
             musicSource = gameObject.AddComponent<AudioSource>();
             musicSource.playOnAwake = false;
             musicSource.loop = true;
-            MusicVolume = PlayerPrefs.GetFloat(MusicKey, 0.3f);
+            MusicVolume = PlayerPrefs.GetFloat(MusicKey, (float)SoundSettings.DefaultMusicVolume);
             // Music volume lives on its own source. Effect volume is passed to each PlayOneShot
             // instead, which is why ChangeVolume never touches the source.
             musicSource.volume = (float)MusicVolume;                 // 음악은 곡 안에서 끄지 않는다(스테이지 내내)
@@ -55,7 +55,7 @@ namespace Landavel.Game
             if (FindAnyObjectByType<AudioListener>() == null) gameObject.AddComponent<AudioListener>();
             source = gameObject.AddComponent<AudioSource>();
             source.playOnAwake = false;
-            Volume = PlayerPrefs.GetFloat(VolumeKey, 0.5f);
+            Volume = PlayerPrefs.GetFloat(VolumeKey, (float)SoundSettings.DefaultVolume);
 
             // 곡은 AutoBattle에 손대지 않고, 구간이 바뀔 때 틀어 바꾼다(Update).
 
@@ -129,18 +129,18 @@ namespace Landavel.Game
 
             // 한 칸은 반 박이다. 한 마디는 8칸, 곡은 8마디.
             int step = (int)(Rate * 60.0 / plan.Bpm / 2);
-            var song = new float[step * 8 * 8];
-            for (int bar = 0; bar < 8; bar++)
+            var song = new float[step * MusicPlan.StepsPerBar * MusicPlan.Bars];
+            for (int bar = 0; bar < MusicPlan.Bars; bar++)
             {
                 int root = plan.Chords[bar];
-                int at = bar * 8 * step;
+                int at = bar * MusicPlan.StepsPerBar * step;
                 // Each bar holds the root an octave down, the root itself, and the fifth above it.
                 foreach (var semitone in new[] { root - 12, root, root + 7 })
-                    Note(song, at, step * 8, semitone, 0.09f, false);
+                    Note(song, at, step * MusicPlan.StepsPerBar, semitone, 0.09f, false);
             }
 
             for (int i = 0; i < plan.Melody.Length; i++)     // int.MinValue는 쉼표
-                if (plan.Melody[i] != int.MinValue)
+                if (plan.Melody[i] != MusicPlan.Rest)
                     Note(song, i * step, step * 3, plan.Melody[i], 0.16f, true);
 
             return Clip($"song{region}", song);

@@ -459,7 +459,7 @@ public class GameHud : MonoBehaviour {
 		});
 		UiKit.Pin(auto.transform, 1, 0, 140, 140, -24, 24);
 		autoText = ui.Label(auto.transform, "", 30, Lime);
-		for (int i = 0; i < 4; i++)
+		for (int i = 0; i < Balance.SkillSlots; i++)
 		{
 			int index = i;
 			var slot = (RectTransform)ui.Button(root, new Color32(50, 54, 66, 240), new Color32(25, 27, 35, 240), 12,
@@ -523,7 +523,7 @@ public class GameHud : MonoBehaviour {
 
 		// Eight gear slots in two columns: even indexes on the left, odd on the right, row i / 2,
 		// 72 px per row. slotFrames is indexed by the player's gear slot number in UpdateGear.
-		for (int i = 0; i < 8; i++)
+		for (int i = 0; i < Balance.GearSlots.Length; i++)
 		{
 			bool left = i % 2 == 0;
 			var slot = ui.Box("Slot", scene.transform, Color.white, 10);
@@ -768,7 +768,7 @@ public class GameHud : MonoBehaviour {
 				"\n<size=21>공격 +" + Balance.Format(player.GearAttackOf(i)) + "  체력 +" + Balance.Format(player.GearHpOf(i)) + "</size>";
 			// Star 30 is the cap. Otherwise the label shows scroll cost and success chance; a
 			// chance of 0.35 reads "35%".
-			gearCosts[i].text = star >= 30 ? "최대" : Balance.GearStarCost(star) + "장 " + (player.StarChance(i) * 100).ToString("0") + "%";
+			gearCosts[i].text = star >= Balance.GearMaxStar ? "최대" : Balance.GearStarCost(star) + "장 " + (player.StarChance(i) * 100).ToString("0") + "%";
 			gearButtons[i].interactable = player.CanStar(i);
 		}
 	}
@@ -778,7 +778,7 @@ public class GameHud : MonoBehaviour {
 		var box = RightWindow("SkillWindow", "스킬");
 		skillWindow = box.gameObject;
 		// Four rows: base skills first, then the job skill, whose icon follows the current job.
-		for (int i = 0; i < 4; i++)
+		for (int i = 0; i < Balance.SkillSlots; i++)
 		{
 			var rowBox = ui.Box("Skill", box, new Color32(232, 234, 240, 255), 14);
 			var row = rowBox.rectTransform;
@@ -971,8 +971,8 @@ public class GameHud : MonoBehaviour {
 		// The owned effect is shown as a fifth of the equipped effect. An equip effect of 0.05
 		// reads 5% equipped and 1% owned.
 		companionInfo.text = "장착 효과  " + chosen.StatName + " +" + (eff * 100).ToString("0.#") + "%\n" +
-			"보유 효과  " + chosen.StatName + " +" + (eff * 0.2 * 100).ToString("0.#") + "%\n" +
-			"메인 공격  공격력의 " + (Balance.CompanionPower(sel, level) * 100).ToString("0") + "%, " + 1.5 + "초마다";
+			"보유 효과  " + chosen.StatName + " +" + (eff * Balance.CompanionOwnedRatio * 100).ToString("0.#") + "%\n" +
+			"메인 공격  공격력의 " + (Balance.CompanionPower(sel, level) * 100).ToString("0") + "%, " + Balance.CompanionAttackInterval + "초마다";
 		companionMainBtn.interactable = owned && player.MainCompanion != sel;
 		companionMainText.text = player.MainCompanion == sel ? "메인 중" : "메인";
 		// The sub button stays usable on a current sub so it can be removed, even when all sub
@@ -981,11 +981,11 @@ public class GameHud : MonoBehaviour {
 			(player.CompanionSubs[sel] || player.SubCount < player.CompanionSlots);
 		companionSubText.text = player.CompanionSubs[sel] ? "서브 해제" : "서브 " + player.SubCount + "/" + player.CompanionSlots;
 		companionLevelBtn.interactable = player.CanLevelCompanion(sel);
-		companionLevelText.text = owned && player.CompanionLevels[sel] >= 12 ? "최대 레벨" : "레벨업";
+		companionLevelText.text = owned && player.CompanionLevels[sel] >= Balance.CompanionMaxLevel ? "최대 레벨" : "레벨업";
 		int cs = player.CompanionSummonLevel;
 		companionSummonInfo.text = "동료 소환권 " + player.CompanionTickets + "장\n" +
 			"소환 레벨 " + cs + "  (" + player.CompanionSummons + "/" + Balance.NextCompanionLevelAt(cs) + ")   확정까지 " +
-			(50 - player.CompanionSummons % 50) + "회";
+			(Balance.PityEvery - player.CompanionSummons % Balance.PityEvery) + "회";
 		companionOneBtn.interactable = player.CompanionTickets >= 1;
 		companionTenBtn.interactable = player.CompanionTickets >= 10;
 		companionAllBtn.interactable = player.CompanionTickets >= 1;
@@ -1011,13 +1011,13 @@ public class GameHud : MonoBehaviour {
 		// every grade a tier can map to.
 		for (int g = 0; g < Balance.WeaponGrades.Length; g++)
 			weaponSprites.Add(Resources.Load<Sprite>("Sprites/icon/w" + g));
-		// 32 tiers laid out as 8 grade columns of 4 steps. This count is also hard-coded in
-		// UpdateWeaponPanel and relies on GradeColors and weaponSprites having at least 8 entries.
-		for (int t = 0; t < 32; t++)
+		// 32 tiers laid out as 8 grade columns of 4 steps. UpdateWeaponPanel uses the same count,
+		// and both rely on GradeColors and weaponSprites having at least 8 entries.
+		for (int t = 0; t < Balance.WeaponTiers; t++)
 		{
 			int tier = t;
-			int g = t / 4;
-			int step = t % 4;
+			int g = t / Balance.WeaponsPerGrade;
+			int step = t % Balance.WeaponsPerGrade;
 			var btn = ui.Button(panel, new Color32(62, 64, 72, 255), new Color32(46, 48, 56, 255), 10,
 				() => selectedWeapon = tier);
 			// Columns step by 124 px, so the last one ends at 24 + 7 * 124 + 118 = 1010, just left
@@ -1132,7 +1132,7 @@ public class GameHud : MonoBehaviour {
 			resultIcons[i].enabled = on;
 			// The result sprite and frame colour come from the tier's grade. Tier 13, for example,
 			// is grade 3. Unused slots go back to the plain dark frame.
-			int g = on ? got[i] / 4 : 0;
+			int g = on ? got[i] / Balance.WeaponsPerGrade : 0;
 			if (on) resultIcons[i].sprite = weaponSprites[g];
 			resultFrames[i].color = on ? GradeColors[g] : new Color32(62, 64, 72, 255);
 		}
@@ -1182,15 +1182,15 @@ public class GameHud : MonoBehaviour {
 		for (int g = 0; g < Balance.WeaponGrades.Length; g++)
 			weapons += Balance.WeaponGrades[g] + " 검\n";
 		chanceColumns[0].text = weapons;
-		for (int s = 0; s < 4; s++)
+		for (int s = 0; s < Balance.WeaponsPerGrade; s++)
 		{
 			// Column s + 1 lists step 4 - s for every grade, and tier g * 4 + s is read for each
 			// row. With s = 1 and grade 3 that is tier 13, which the weapon grid also labels
 			// "3단계".
-			string col = (4 - s) + "단계\n";
+			string col = (Balance.WeaponsPerGrade - s) + "단계\n";
 			for (int g = 0; g < Balance.WeaponGrades.Length; g++)
 			{
-				double p = Balance.SummonChance(lv, g * 4 + s);
+				double p = Balance.SummonChance(lv, g * Balance.WeaponsPerGrade + s);
 				// A zero chance is shown as "-", not "0%". Up to four decimals are kept so very
 				// small odds do not round away.
 				col += (p > 0 ? (p * 100).ToString("0.####") + "%" : "-") + "\n";
@@ -1201,31 +1201,31 @@ public class GameHud : MonoBehaviour {
 
 	void UpdateWeaponPanel()
 	{
-		for (int i = 0; i < 32; i++)
+		for (int i = 0; i < Balance.WeaponTiers; i++)
 		{
 			bool owned = player.WeaponOwned[i];
 			weaponIcons[i].color = owned ? Color.white : new Color(0.15f, 0.15f, 0.18f, 1);
 			// Tier i within its grade is shown as step 4 - i % 4, so index 0 is "4단계" and index 3
 			// is "1단계". Tier 13, for example, is grade 3 and is labelled "3단계". UpdateChanceText
 			// uses the same mapping.
-			int step = 4 - i % 4;
+			int step = Balance.WeaponsPerGrade - i % Balance.WeaponsPerGrade;
 			string tag = i == player.EquippedWeapon ? "<color=#7FE8F0>장착</color>" : "×" + player.WeaponCounts[i];
 			weaponTexts[i].text = owned ? step + "단계\n" + tag : step + "단계";
 			weaponFrames[i].color = i == selectedWeapon
-				? new Color32(GradeColors[i / 4].r, GradeColors[i / 4].g, GradeColors[i / 4].b, 120)
-				: new Color32(GradeColors[i / 4].r, GradeColors[i / 4].g, GradeColors[i / 4].b, (byte)(owned ? 34 : 0));
+				? new Color32(GradeColors[i / Balance.WeaponsPerGrade].r, GradeColors[i / Balance.WeaponsPerGrade].g, GradeColors[i / Balance.WeaponsPerGrade].b, 120)
+				: new Color32(GradeColors[i / Balance.WeaponsPerGrade].r, GradeColors[i / Balance.WeaponsPerGrade].g, GradeColors[i / Balance.WeaponsPerGrade].b, (byte)(owned ? 34 : 0));
 		}
 		int sel = selectedWeapon;
 		bool own = player.WeaponOwned[sel];
 		weaponName.text = Balance.WeaponName(sel);
-		weaponName.color = GradeColors[sel / 4];
+		weaponName.color = GradeColors[sel / Balance.WeaponsPerGrade];
 		int lv = player.WeaponLevel;
 		double w = Balance.WeaponEffect(sel, lv);
 		// The owned bonus is shown as a tenth of the equipped bonus. An effect of 2.0 reads +200%
 		// equipped and +20% owned.
 		weaponInfo.text = "무기 강화 +" + lv + " / " + player.UpgradeMax + "   보유 " + player.WeaponCounts[sel] + "개\n" +
 			"장착 효과  공격력 +" + (w * 100).ToString("N0") + "%\n" +
-			"보유 효과  공격력 +" + (w * 0.1 * 100).ToString("N0") + "%";
+			"보유 효과  공격력 +" + (w * Balance.WeaponOwnedRatio * 100).ToString("N0") + "%";
 		equipBtn.interactable = own && player.EquippedWeapon != sel;
 		equipText.text = player.EquippedWeapon == sel ? "장착 중" : "장착";
 		upgradeBtn.interactable = player.CanUpgrade;
@@ -1235,7 +1235,7 @@ public class GameHud : MonoBehaviour {
 		int sl = player.SummonLevel;
 		summonInfo.text = "소환권 " + player.Tickets + "장\n" +
 			"소환 레벨 " + sl + "  (" + player.SummonCount + "/" + Balance.NextSummonLevelAt(sl) + ")   확정까지 " +
-			(50 - player.SummonCount % 50) + "회";
+			(Balance.PityEvery - player.SummonCount % Balance.PityEvery) + "회";
 		summonOneBtn.interactable = player.Tickets >= 1;
 		summonTenBtn.interactable = player.Tickets >= 10;
 		summonAllBtn.interactable = player.Tickets >= 1;
@@ -1520,7 +1520,7 @@ public class GameHud : MonoBehaviour {
 		if (page == 0)
 		{
 			// Only the first three patch notes are listed, or fewer if there are fewer.
-			for (int i = 0; i < Mathf.Min(3, Notices.Patches.Length); i++)
+			for (int i = 0; i < Mathf.Min(Notices.ShownPatches, Notices.Patches.Length); i++)
 			{
 				var note = Notices.Patches[i];
 				text.Append("<b>" + note.Number + "차 · " + note.Title + "</b>\n");
@@ -1856,8 +1856,8 @@ public class GameHud : MonoBehaviour {
 		{
 			var m = Balance.Missions[i];
 			bool active = player.MissionActive(i);
-			// Mission 5 shows no progress counter.
-			string progress = i == 5 ? "" : "  " + player.MissionProgress[i] + "/" + m.Goal;
+			// The all-rewards mission shows no progress counter.
+			string progress = i == (int)Mission.AllRewards ? "" : "  " + player.MissionProgress[i] + "/" + m.Goal;
 			missionInfo[i].text = m.Name + (active ? progress : "  (아직 열리지 않음)") + "\n<size=22>" + m.RewardName + " +" + m.Amount + "</size>";
 			missionClaim[i].interactable = player.CanClaimMission(i);
 			missionClaimText[i].text = player.MissionClaimed[i] ? "완료" : "받기";
@@ -1890,7 +1890,7 @@ public class GameHud : MonoBehaviour {
 		int minutes = (int)(r.Seconds / 60);
 		string time = minutes >= 60 ? (minutes / 60) + "시간 " + (minutes % 60) + "분" : minutes + "분";
 		// 43200 s is 12 hours. At or above it the time is marked as the maximum.
-		string cap = r.Seconds >= 43200 ? " (최대)" : "";
+		string cap = r.Seconds >= Offline.MaxSeconds ? " (최대)" : "";
 		string level = levels > 0 ? "\n레벨 +" + levels : "";
 		string drops = r.Drops > 0 ? "\n장비  " + Balance.Format(r.Drops) + "개 획득" : "";
 		offlineText.text = time + cap + " 동안 사냥했어요\n\n처치  " + Balance.Format(r.Kills) + "마리\n골드  +" + Balance.Format(r.Gold) +
@@ -2042,7 +2042,7 @@ public class GameHud : MonoBehaviour {
 		powerText.text = Balance.Format(player.Power);
 		goldText.text = Balance.Format(player.Gold);
 		// Stage number within its 30-stage map: stage 31 shows 1 and stage 60 shows 30.
-		int inMap = (player.Stage - 1) % 30 + 1;
+		int inMap = (player.Stage - 1) % Balance.StagesPerRegion + 1;
 		// Tower is checked first, then raid, then dungeon, then the normal map name. The progress
 		// bar below follows the same order.
 		mapText.text = battle.InTower ? "무한의 탑 " + battle.TowerFloor + "층"
@@ -2058,7 +2058,7 @@ public class GameHud : MonoBehaviour {
 			stageBarText.text = "남은 몬스터 " + battle.Monsters.Count + "  남은 시간 " + Mathf.CeilToInt((float)battle.TowerTime) + "초";
 			// Bar ratios: the tower against 45 s, dungeons against 30 s, challenges by monster HP,
 			// and normal stages by kills out of 20.
-			UiKit.SetRatio(stageFill, battle.TowerTime / 45.0);
+			UiKit.SetRatio(stageFill, battle.TowerTime / Balance.TowerTime);
 		}
 		else if (battle.InRaid)
 		{
@@ -2070,7 +2070,7 @@ public class GameHud : MonoBehaviour {
 		{
 			stageBarText.text = Balance.Dungeons[battle.DungeonKind].Name
 				+ "  남은 시간 " + Mathf.CeilToInt((float)battle.DungeonTime) + "초";
-			UiKit.SetRatio(stageFill, battle.DungeonTime / 30.0);
+			UiKit.SetRatio(stageFill, battle.DungeonTime / Balance.DungeonTime);
 		}
 		else if (battle.InChallenge)
 		{
@@ -2102,7 +2102,7 @@ public class GameHud : MonoBehaviour {
 		expText.text = "EXP " + (player.ExpRatio * 100).ToString("0.000") + "%";
 		autoText.text = battle.AutoSkill ? "Full\nAuto" : "수동";
 		autoText.color = battle.AutoSkill ? Lime : Color.white;
-		for (int i = 0; i < 4; i++)
+		for (int i = 0; i < Balance.SkillSlots; i++)
 		{
 			SkillDef s = player.SkillAt(i);
 			bool locked = !battle.SkillUnlocked(i);
@@ -2258,7 +2258,7 @@ public class GameHud : MonoBehaviour {
 		if (battle.Bursting)
 		{
 			burstText.text = "버스트 타임 " + Mathf.CeilToInt((float)battle.BurstTime) + "초";
-			UiKit.SetRatio(burstFill, battle.BurstTime / 10.0);
+			UiKit.SetRatio(burstFill, battle.BurstTime / Balance.BurstSeconds);
 		}
 		else
 		{
@@ -2275,7 +2275,7 @@ public class GameHud : MonoBehaviour {
 				"  ·  오늘 " + player.BuffLeft(kind) + "/3번 남음";
 			buffUse[i].interactable = player.CanUseBuff(kind);
 			buffUseText[i].text = player.BuffLeft(kind) <= 0 ? "내일 다시"
-				: player.BuffTime[i] >= 7200 ? "가득 참"
+				: player.BuffTime[i] >= Balance.BuffCapSeconds ? "가득 참"
 				: "켜기 +30분";
 		}
 	}
