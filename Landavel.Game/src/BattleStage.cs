@@ -513,7 +513,7 @@ namespace Landavel.Game
             Vector2 at = s.Pos + new Vector2(0, s.Height * 0.45f);
             // This relies on enum order: Guardian and stronger grades get double sparks and a
             // shake.
-            int kind = (int)s.LastGrade >= (int)MonsterGrade.Guardian ? 2 : 1;
+            int kind = s.LastGrade >= MonsterGrade.Guardian ? 2 : 1;
             Sparks(at, s.Tint == Color.white ? new Color(1f, 0.95f, 0.85f) : s.Tint, 10 * kind, 4.5f * kind, 0.12f, 0.45f, 4f);
             Sparks(at, new Color(1f, 0.8f, 0.25f), 5 * kind, 3.5f, 0.11f, 0.6f, 12f);
             if (kind == 2) shake = Mathf.Max(shake, 0.12f);

@@ -348,16 +348,15 @@ public class GameHud : MonoBehaviour {
 			}
 		}
 
-		var menu = ui.Button(root, new Color(0, 0, 0, 0.001f), new Color(0, 0, 0, 0.001f), 8,
+		menuButton = ui.Button(root, new Color(0, 0, 0, 0.001f), new Color(0, 0, 0, 0.001f), 8,
 			() => OpenNotice(0));
-		UiKit.Pin(menu.transform, 1, 1, 76, 76, -24, -18);
-		menuButton = menu;
-		noticeDot = ui.Box("Dot", menu.transform, new Color32(240, 80, 70, 255), 10);
+		UiKit.Pin(menuButton.transform, 1, 1, 76, 76, -24, -18);
+		noticeDot = ui.Box("Dot", menuButton.transform, new Color32(240, 80, 70, 255), 10);
 		UiKit.Pin(noticeDot.rectTransform, 1, 1, 20, 20);
 		// Three bars at y 18, 0 and -18 draw the menu glyph.
 		for (int i = 0; i < 3; i++)
 		{
-			var line = ui.Box("Line", menu.transform, Color.white, 3);
+			var line = ui.Box("Line", menuButton.transform, Color.white, 3);
 			UiKit.Pin(line.rectTransform, 0.5f, 0.5f, 50, 7, 0, 18 - i * 18);
 		}
 	}
@@ -366,9 +365,8 @@ public class GameHud : MonoBehaviour {
 	{
 		var barBox = UiKit.Pin(ui.Rect("Exp", root), 0, 0, 420f, 58, 24, 16);
 		var bar = UiKit.Pin(ui.Rect("Bar", barBox), 0, 1, 420f, 14, 0, 0);
-		Text numbers;
 		expFill = ui.Bar(bar, new Color(0, 0, 0, 0.6f), new Color32(215, 240, 90, 255), new Color32(160, 210, 50, 255), 7,
-			out numbers, 10);
+			out _, 10);
 		var text = UiKit.Pin(ui.Rect("T", barBox), 0, 0, 420, 40, 0, 0);
 		expText = ui.Label(text, "", 30, Lime, TextAnchor.MiddleLeft);
 	}
@@ -636,8 +634,7 @@ public class GameHud : MonoBehaviour {
 	/// </summary>
 	Button TrainRow(RectTransform window, int index, string name, Action onClick, out Text value, out Text cost)
 	{
-		var rowBox = ui.Box(name, window, new Color32(232, 234, 240, 255), 14);
-		var row = rowBox.rectTransform;
+		var row = ui.Box(name, window, new Color32(232, 234, 240, 255), 14).rectTransform;
 		row.anchorMin = new Vector2(0, 1);
 		row.anchorMax = Vector2.one;
 		row.pivot = new Vector2(0.5f, 1);
@@ -649,7 +646,7 @@ public class GameHud : MonoBehaviour {
 
 		var button = ui.Button(row, new Color32(50, 205, 215, 255), new Color32(15, 150, 175, 255), 12, onClick);
 		UiKit.Pin(button.transform, 1, 0.5f, 210, 80, -10, 0);
-		var top = ui.Label(UiKit.Pin(ui.Rect("T", button.transform), 0.5f, 1, 200, 40, 0, -2), "훈련", 28, Color.white);
+		ui.Label(UiKit.Pin(ui.Rect("T", button.transform), 0.5f, 1, 200, 40, 0, -2), "훈련", 28, Color.white);
 		cost = ui.Label(UiKit.Pin(ui.Rect("C", button.transform), 0.5f, 0, 200, 34, 0, 2), "", 24, Color.white);
 		return button;
 	}
@@ -679,16 +676,15 @@ public class GameHud : MonoBehaviour {
 		});
 		UiKit.Pin(starAllBtn.transform, 1, 0.5f, 170, 50, 0, 0);
 		ui.Label(starAllBtn.transform, "모두 강화", 26, Color.white);
-		var potOpen = ui.Button(head, new Color32(150, 120, 240, 255), new Color32(100, 70, 200, 255), 10, () =>
+		potentialOpen = ui.Button(head, new Color32(150, 120, 240, 255), new Color32(100, 70, 200, 255), 10, () =>
 		{
 			if (player.PotentialUnlocked)
 				potentialDialog.SetActive(true);
 			else
 				ShowToast("잠재 옵션은 스테이지 91에서 열립니다");
 		});
-		UiKit.Pin(potOpen.transform, 1, 0.5f, 170, 50, -180, 0);
-		ui.Label(potOpen.transform, "잠재 옵션", 26, Color.white);
-		potentialOpen = potOpen;
+		UiKit.Pin(potentialOpen.transform, 1, 0.5f, 170, 50, -180, 0);
+		ui.Label(potentialOpen.transform, "잠재 옵션", 26, Color.white);
 		var ability = ui.Button(head, new Color32(240, 170, 60, 255), new Color32(205, 125, 25, 255), 10, () =>
 		{
 			if (player.AbilityUnlocked)
@@ -711,8 +707,7 @@ public class GameHud : MonoBehaviour {
 			var shadow = ui.Icon(row, "Sprites/icon/g" + i);
 			UiKit.Pin(shadow.rectTransform, 0, 0.5f, 56, 56, 8, 0);
 			gearRowIcons.Add(shadow);
-			var name = ui.Label(UiKit.Fill(ui.Rect("T", row), 74, 2, 150, 2), "", 23, Ink, TextAnchor.MiddleLeft, false);
-			gearRows.Add(name);
+			gearRows.Add(ui.Label(UiKit.Fill(ui.Rect("T", row), 74, 2, 150, 2), "", 23, Ink, TextAnchor.MiddleLeft, false));
 
 			var btn = ui.Button(row, new Color32(50, 205, 215, 255), new Color32(15, 150, 175, 255), 10,
 				() => player.Star(slot, gearRng));
@@ -728,8 +723,7 @@ public class GameHud : MonoBehaviour {
 	/// </summary>
 	static string GradeHex(int grade)
 	{
-		var c = GradeInk[grade];
-		return ColorUtility.ToHtmlStringRGB(c);
+		return ColorUtility.ToHtmlStringRGB(GradeInk[grade]);
 	}
 
 	void UpdateGear()
@@ -780,8 +774,7 @@ public class GameHud : MonoBehaviour {
 		// Four rows: base skills first, then the job skill, whose icon follows the current job.
 		for (int i = 0; i < Balance.SkillSlots; i++)
 		{
-			var rowBox = ui.Box("Skill", box, new Color32(232, 234, 240, 255), 14);
-			var row = rowBox.rectTransform;
+			var row = ui.Box("Skill", box, new Color32(232, 234, 240, 255), 14).rectTransform;
 			row.anchorMin = new Vector2(0, 1);
 			row.anchorMax = Vector2.one;
 			row.pivot = new Vector2(0.5f, 1);
@@ -1254,8 +1247,7 @@ public class GameHud : MonoBehaviour {
 
 	void BuildDungeonDialog()
 	{
-		var box = DialogFrame("DungeonDialog", "던전·토벌", 980, 844, out var dialog);
-		dungeonDialog = dialog;
+		var box = DialogFrame("DungeonDialog", "던전·토벌", 980, 844, out dungeonDialog);
 		// The raid row goes just below the last dungeon row and the tower row below that. All rows
 		// step by 182 px from -100, so four rows end at 100 + 3 * 182 + 170 = 816, inside the 844
 		// dialog.
@@ -1340,8 +1332,7 @@ public class GameHud : MonoBehaviour {
 
 	void BuildMissionDialog()
 	{
-		var box = DialogFrame("MissionDialog", "오늘의 임무", 980, 724, out var dialog);
-		missionDialog = dialog;
+		var box = DialogFrame("MissionDialog", "오늘의 임무", 980, 724, out missionDialog);
 		for (int i = 0; i < Balance.Missions.Length; i++)
 		{
 			int index = i;
@@ -1364,8 +1355,7 @@ public class GameHud : MonoBehaviour {
 
 	void BuildPotentialDialog()
 	{
-		var box = DialogFrame("PotentialDialog", "잠재 옵션", 1240, 860, out var dialog);
-		potentialDialog = dialog;
+		var box = DialogFrame("PotentialDialog", "잠재 옵션", 1240, 860, out potentialDialog);
 		var head = UiKit.Pin(ui.Rect("Head", box), 0.5f, 1, 1180, 60, 0, -90);
 		potentialHead = ui.Label(UiKit.Fill(ui.Rect("T", head), 0, 0, 240, 0), "", 25, Ink, TextAnchor.MiddleLeft, false);
 		potentialAll = ui.Button(head, new Color32(50, 205, 215, 255), new Color32(15, 150, 175, 255), 10,
@@ -1436,8 +1426,7 @@ public class GameHud : MonoBehaviour {
 
 	void BuildNoticeDialog()
 	{
-		var box = DialogFrame("NoticeDialog", "메뉴", 1120, 800, out var dialog);
-		noticeDialog = dialog;
+		var box = DialogFrame("NoticeDialog", "메뉴", 1120, 800, out noticeDialog);
 		noticePatch = ui.Button(box, new Color32(50, 205, 215, 255), new Color32(15, 150, 175, 255), 10,
 			() => OpenNotice(0));
 		UiKit.Pin(noticePatch.transform, 0.5f, 1, 240, 60, -250, -94);
@@ -1629,8 +1618,7 @@ public class GameHud : MonoBehaviour {
 
 	void BuildShopDialog()
 	{
-		var box = DialogFrame("ShopDialog", "상점", 1120, 800, out var dialog);
-		shopDialog = dialog;
+		var box = DialogFrame("ShopDialog", "상점", 1120, 800, out shopDialog);
 		shopHead = ui.Label(UiKit.Pin(ui.Rect("Head", box), 0.5f, 1, 1060, 60, 0, -90), "", 26, Ink, TextAnchor.MiddleLeft, false);
 		for (int i = 0; i < Balance.Shop.Length; i++)
 		{
@@ -1671,8 +1659,7 @@ public class GameHud : MonoBehaviour {
 
 	void BuildAbilityDialog()
 	{
-		var box = DialogFrame("AbilityDialog", "어빌리티", 1240, 640, out var dialog);
-		abilityDialog = dialog;
+		var box = DialogFrame("AbilityDialog", "어빌리티", 1240, 640, out abilityDialog);
 		var head = UiKit.Pin(ui.Rect("Head", box), 0.5f, 1, 1180, 60, 0, -90);
 		abilityHead = ui.Label(UiKit.Fill(ui.Rect("T", head), 0, 0, 240, 0), "", 25, Ink, TextAnchor.MiddleLeft, false);
 		abilityAll = ui.Button(head, new Color32(50, 205, 215, 255), new Color32(15, 150, 175, 255), 10,
@@ -1740,8 +1727,7 @@ public class GameHud : MonoBehaviour {
 
 	void BuildJobDialog()
 	{
-		var box = DialogFrame("JobDialog", "전직", 1120, 640, out var dialog);
-		jobDialog = dialog;
+		var box = DialogFrame("JobDialog", "전직", 1120, 640, out jobDialog);
 		for (int i = 0; i < Balance.Jobs.Length; i++)
 		{
 			int path = i;
@@ -2206,8 +2192,7 @@ public class GameHud : MonoBehaviour {
 			buffChips.Add(chip.gameObject);
 		}
 		// 버프 창
-		var frame = DialogFrame("BuffDialog", "햇살 버프", 980, 640, out var dialog);
-		buffDialog = dialog;
+		var frame = DialogFrame("BuffDialog", "햇살 버프", 980, 640, out buffDialog);
 		for (int i = 0; i < Balance.Buffs.Length; i++)
 		{
 			var kind = (Buff)i;

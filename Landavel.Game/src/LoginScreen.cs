@@ -72,7 +72,7 @@ namespace Landavel.Game {
             UiKit.Pin(ui.Icon(root, "Sprites/hero/warrior_0").rectTransform, 0.5f, 0f, 260, 290, -640, 110);
 
             var panelTransform = ui.Box("Panel", root, Paper, 22).transform;
-            panel = UiKit.Pin((RectTransform)panelTransform, 0.5f, 0.5f, 780, 780);
+            panel = UiKit.Pin(panelTransform, 0.5f, 0.5f, 780, 780);
             var title = UiKit.Pin(ui.Rect("Title", panelTransform), 0.5f, 1f, 700, 100, 0, -36);
             ui.Label(title, "뽀송 키우기", 66, Ink, TextAnchor.MiddleCenter);
 
@@ -93,17 +93,17 @@ namespace Landavel.Game {
 
             loginButton = ui.Button(panelTransform, new Color32(255, 180, 80, 255), new Color32(235, 110, 30, 255), 12,
                 () => Submit("login"));
-            UiKit.Pin(loginButton.transform as RectTransform, 0.5f, 1f, 340, 92, -180, -460);
+            UiKit.Pin(loginButton.transform, 0.5f, 1f, 340, 92, -180, -460);
             ui.Label(loginButton.transform, "로그인", 34, Color.white, TextAnchor.MiddleCenter, true);
 
             registerButton = ui.Button(panelTransform, new Color32(50, 205, 215, 255), new Color32(15, 150, 175, 255), 12,
                 () => Submit("register"));
-            UiKit.Pin(registerButton.transform as RectTransform, 0.5f, 1f, 340, 92, 180, -460);
+            UiKit.Pin(registerButton.transform, 0.5f, 1f, 340, 92, 180, -460);
             ui.Label(registerButton.transform, "계정 만들기", 34, Color.white, TextAnchor.MiddleCenter, true);
 
             guestButton = ui.Button(panelTransform, new Color32(120, 125, 140, 255), new Color32(85, 90, 105, 255), 12,
                 () => guest());
-            UiKit.Pin(guestButton.transform as RectTransform, 0.5f, 1f, 700, 92, 0, -574);
+            UiKit.Pin(guestButton.transform, 0.5f, 1f, 700, 92, 0, -574);
             ui.Label(guestButton.transform, "게스트로 시작", 34, Color.white, TextAnchor.MiddleCenter, true);
 
             var note = UiKit.Pin(ui.Rect("Note", panelTransform), 0.5f, 1f, 700, 80, 0, -678);
