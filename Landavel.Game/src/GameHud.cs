@@ -1204,9 +1204,10 @@ public class GameHud : MonoBehaviour {
 			int step = Balance.WeaponsPerGrade - i % Balance.WeaponsPerGrade;
 			string tag = i == player.EquippedWeapon ? "<color=#7FE8F0>장착</color>" : "×" + player.WeaponCounts[i];
 			weaponTexts[i].text = owned ? step + "단계\n" + tag : step + "단계";
+			var gc = GradeColors[i / Balance.WeaponsPerGrade];
 			weaponFrames[i].color = i == selectedWeapon
-				? new Color32(GradeColors[i / Balance.WeaponsPerGrade].r, GradeColors[i / Balance.WeaponsPerGrade].g, GradeColors[i / Balance.WeaponsPerGrade].b, 120)
-				: new Color32(GradeColors[i / Balance.WeaponsPerGrade].r, GradeColors[i / Balance.WeaponsPerGrade].g, GradeColors[i / Balance.WeaponsPerGrade].b, (byte)(owned ? 34 : 0));
+				? new Color32(gc.r, gc.g, gc.b, 120)
+				: new Color32(gc.r, gc.g, gc.b, (byte)(owned ? 34 : 0));
 		}
 		int sel = selectedWeapon;
 		bool own = player.WeaponOwned[sel];
